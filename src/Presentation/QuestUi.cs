@@ -852,7 +852,7 @@ namespace WhisperOfTheWorld.Presentation
             bool interior = o.Target == "Interior";
             // Clearing a site with AnyAtSite is checked before the switches because it has its own
             // counting text.
-            if (o.Type == Content.Models.ObjectiveType.ClearSite && o.Target == "AnyAtSite") return "$wow_obj_clear_counting";
+            if (o.Type == Content.Models.ObjectiveType.Kill && o.Target == "AnyAtSite") return "$wow_obj_clear_counting";
             switch (o.Type)
             {
                 case Content.Models.ObjectiveType.OpenChests: return "$wow_obj_open_chests";

@@ -1632,7 +1632,7 @@ namespace WhisperOfTheWorld.Quests
                         && over.StartsWith(ZdoTargetPrefix, StringComparison.Ordinal))
                         return c.Kind == ClaimKind.MarkedDeath
                             && string.Equals(ZdoTargetPrefix + c.Target, over, StringComparison.Ordinal);
-                    return c.Kind == ClaimKind.Creature && TokenEquals(o, c, quest);
+                    return c.Kind == ClaimKind.Kill && TokenEquals(o, c, quest);
                 case ObjectiveType.Gather: return c.Kind == ClaimKind.Gather && TokenEquals(o, c);
                 case ObjectiveType.Craft: return c.Kind == ClaimKind.Craft && TokenEquals(o, c);
                 case ObjectiveType.Build: return c.Kind == ClaimKind.Build && TokenEquals(o, c);

@@ -1,0 +1,8 @@
+namespace WhisperOfTheWorld.Quests
+{
+    public enum LedgerStatus
+    {
+        Pending,
+        Delivered
+    }
+}

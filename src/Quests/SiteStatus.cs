@@ -1,0 +1,12 @@
+namespace WhisperOfTheWorld.Quests
+{
+    public enum SiteStatus
+    {
+        Offered,
+        Accepted,
+        Declined,
+        Withdrawn,
+        Completed,
+        Failed
+    }
+}

@@ -1,0 +1,65 @@
+// Stand-in for Jotunn (Jotunn.dll): the library's id, its registry events and its network compatibility attribute.
+using System;
+
+namespace Jotunn
+{
+    public static class Main
+    {
+        public const string ModGuid = "com.jotunn.jotunn";
+    }
+}
+
+namespace Jotunn.Utils
+{
+    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
+
+    public enum VersionStrictness { None, Major, Minor, Patch }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    public class NetworkCompatibilityAttribute : Attribute
+    {
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforce, VersionStrictness strictness)
+        {
+            EnforceModOnClients = enforce;
+            EnforceSameVersion = strictness;
+        }
+
+        public CompatibilityLevel EnforceModOnClients { get; }
+        public VersionStrictness EnforceSameVersion { get; }
+    }
+
+    public class ConfigurationSynchronizationEventArgs : EventArgs
+    {
+        public bool InitialSynchronization { get; set; }
+    }
+}
+
+namespace Jotunn.Managers
+{
+    using Jotunn.Utils;
+
+    public static class PrefabManager
+    {
+        public static event Action OnPrefabsRegistered;
+
+        /// <summary>Host: the game's prefabs are registered.</summary>
+        public static void RaisePrefabsRegistered() => OnPrefabsRegistered?.Invoke();
+    }
+
+    public static class ItemManager
+    {
+        public static event Action OnItemsRegistered;
+
+        /// <summary>Host: the game's items are registered.</summary>
+        public static void RaiseItemsRegistered() => OnItemsRegistered?.Invoke();
+    }
+
+    public static class SynchronizationManager
+    {
+        public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
+
+        /// <summary>Host: the server's admin-only settings have reached this peer.</summary>
+        public static void RaiseConfigurationSynchronized(bool initial) =>
+            OnConfigurationSynchronized?.Invoke(null, new ConfigurationSynchronizationEventArgs { InitialSynchronization = initial });
+    }
+}
