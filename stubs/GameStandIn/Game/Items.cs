@@ -120,10 +120,19 @@ public class ObjectDB : MonoBehaviour
     public static ObjectDB instance;
 
     public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
 
     private void Awake() => instance = this;
 
     public GameObject GetItemPrefab(string name) => m_items.Find(p => p != null && p.name == name);
+}
+
+/// <summary>How an item is crafted: the resources for an amount of it.</summary>
+public class Recipe
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
 public class Container : MonoBehaviour

@@ -51,12 +51,15 @@ public class EnvMan : MonoBehaviour
     public static EnvMan instance;
 
     public long m_dayLengthSec = 1200;
+    /// <summary>The weather now.</summary>
+    public EnvSetup m_currentEnv = new EnvSetup { m_name = "Clear" };
 
     private void Awake() => instance = this;
 
     private static double Now => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0;
     private static double DayLength => instance != null ? instance.m_dayLengthSec : 1200.0;
 
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
     public int GetDay() => (int)(Now / DayLength);
     /// <summary>0 at midnight, 0.5 at noon.</summary>
     public float GetDayFraction() => (float)(Now % DayLength / DayLength);
@@ -74,8 +77,36 @@ public class EnvMan : MonoBehaviour
         ZNet.instance.SetNetTime((System.Math.Floor(Now / DayLength - 0.25) + 1.25) * DayLength);
 }
 
+/// <summary>A kind of weather.</summary>
+public class EnvSetup
+{
+    public string m_name = "";
+}
+
+/// <summary>What spawns in the wild, biome by biome.</summary>
+public class SpawnSystem : MonoBehaviour
+{
+    public class SpawnData
+    {
+        public GameObject m_prefab;
+        public Heightmap.Biome m_biome;
+        public int m_maxSpawned = 1;
+        public string m_requiredGlobalKey = "";
+    }
+
+    public List<SpawnData> m_spawners = new List<SpawnData>();
+}
+
 public class ZoneSystem : MonoBehaviour
 {
+    /// <summary>What grows or lies in the wild, biome by biome.</summary>
+    public class ZoneVegetation
+    {
+        public string m_name = "";
+        public GameObject m_prefab;
+        public Heightmap.Biome m_biome;
+    }
+
     public class ZoneLocation
     {
         public string m_prefabName;
@@ -90,6 +121,7 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem instance;
 
     private readonly HashSet<string> globalKeys = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+    public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
     /// <summary>Every location the world generated, loaded or not.</summary>
     public readonly List<LocationInstance> m_locationInstances = new List<LocationInstance>();
 
@@ -229,9 +261,17 @@ public class CreatureSpawner : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
+    /// <summary>An item and how many of it a build or a recipe takes.</summary>
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+    }
+
     private static readonly List<Piece> s_allPieces = new List<Piece>();
 
     public string m_name = "";
+    public Requirement[] m_resources = new Requirement[0];
     private long m_creator;
 
     private void Awake() => s_allPieces.Add(this);
