@@ -47,7 +47,7 @@ namespace WhisperOfTheWorld.WorldAwareness
                 znet.GetWorldUID(),
                 znet.GetWorldName(),
                 GameState.IsAuthority,
-                EnvMan.instance != null ? EnvMan.instance.GetDay() : (int)(WorldTimeSeconds() / SecondsPerDay()),
+                (int)(WorldTimeSeconds() / SecondsPerDay()) + 1,
                 EnvMan.IsNight(),
                 tier,
                 defeated,

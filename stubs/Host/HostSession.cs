@@ -324,6 +324,8 @@ namespace WhisperOfTheWorld.Host
         private void Pickup(string name, int amount)
         {
             var prefab = Find(ObjectDB.instance.m_items, name, "item");
+            var chest = ChestsInReach().FirstOrDefault(c => c.GetInventory().GetAllItems().Any(i => i.m_dropPrefab == prefab));
+            if (chest != null) { Take(chest, prefab, Math.Max(1, amount)); return; }
             var go = ZNetScene.Instantiate(prefab, Me.transform.position + new Vector3(0f, 0f, 1f), Quaternion.identity);
             var item = go.GetComponent<ItemDrop>().m_itemData;
             item.m_stack = Math.Max(1, amount);
@@ -361,16 +363,38 @@ namespace WhisperOfTheWorld.Host
         /// <summary>Opens the nearest chest within reach; the inventory screen shows it for a frame and closes again.</summary>
         private void Open()
         {
-            Vector3 me = Me.transform.position;
-            var chest = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
-                .Where(c => Vector3.Distance(c.transform.position, me) <= 10f)
-                .OrderBy(c => Vector3.Distance(c.transform.position, me)).FirstOrDefault()
-                ?? throw new HostError("There is no chest within reach.");
+            var chest = ChestsInReach().FirstOrDefault() ?? throw new HostError("There is no chest within reach.");
             InventoryGui.instance.Show(chest);
             var items = chest.GetInventory().GetAllItems();
             Say($"You open the {chest.m_name.ToLowerInvariant()}: " + (items.Count == 0 ? "it is empty." : string.Join(", ", items.Select(i => $"{L(i.m_shared.m_name)} x{i.m_stack}")) + "."));
             Frame();
             InventoryGui.instance.Hide();
+        }
+
+        /// <summary>Takes items out of the chest on the inventory screen: moved from the chest's inventory, not picked up from the ground.</summary>
+        private void Take(Container chest, GameObject prefab, int amount)
+        {
+            InventoryGui.instance.Show(chest);
+            int taken = 0;
+            foreach (var i in chest.GetInventory().GetAllItems().Where(i => i.m_dropPrefab == prefab).ToList())
+            {
+                int n = Math.Min(amount - taken, i.m_stack);
+                if (n <= 0 || Me.GetInventory().AddItem(prefab.name, n, i.m_quality, i.m_variant, i.m_crafterID, i.m_crafterName, false, true) == null) break;
+                chest.GetInventory().RemoveItem(i, n);
+                taken += n;
+            }
+            string what = L(prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+            Say(taken > 0 ? $"You take {what} x{taken} from the {chest.m_name.ToLowerInvariant()}." : $"You cannot carry {what}; it stays in the {chest.m_name.ToLowerInvariant()}.");
+            Frame();
+            InventoryGui.instance.Hide();
+        }
+
+        private IEnumerable<Container> ChestsInReach()
+        {
+            Vector3 me = Me.transform.position;
+            return UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
+                .Where(c => Vector3.Distance(c.transform.position, me) <= 10f)
+                .OrderBy(c => Vector3.Distance(c.transform.position, me));
         }
 
         private void Die(string cause)
@@ -489,7 +513,7 @@ namespace WhisperOfTheWorld.Host
         private static string Clock()
         {
             float hours = EnvMan.instance.GetDayFraction() * 24f;
-            return $"Day {EnvMan.instance.GetDay()}, {(int)hours:00}:{(int)(hours % 1f * 60f):00} ({(EnvMan.IsNight() ? "night" : "day")}).";
+            return $"Day {EnvMan.instance.GetDay() + 1}, {(int)hours:00}:{(int)(hours % 1f * 60f):00} ({(EnvMan.IsNight() ? "night" : "day")}).";
         }
 
         private static IEnumerable<GameObject> Children(Transform t) =>

@@ -14,7 +14,7 @@ namespace WhisperOfTheWorld.Host
         public string Name = "Midgard";
         public long Uid = 1;
         public long DayLengthSeconds = 1800;
-        public int StartDay = 1;
+        public int StartDay;
         public float StartHour = 8f;
         public List<BiomeRegion> Biomes = new List<BiomeRegion>();
         public List<ItemPrefab> Items = new List<ItemPrefab>();

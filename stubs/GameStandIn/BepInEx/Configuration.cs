@@ -173,7 +173,9 @@ namespace BepInEx.Configuration
                 sb.Append('\n');
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
+            bool created = !File.Exists(ConfigFilePath);
             File.WriteAllText(ConfigFilePath, sb.ToString());
+            if (created) new Logging.ManualLogSource("BepInEx").LogInfo("Config file created with defaults: " + ConfigFilePath);
         }
 
         internal static string Format(object value)

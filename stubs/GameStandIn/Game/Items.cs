@@ -111,6 +111,15 @@ public class Inventory
         return AddItem(item) ? item : null;
     }
 
+    /// <summary>Takes an amount off the stack; an emptied stack leaves the inventory.</summary>
+    public bool RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        if (!m_inventory.Contains(item)) return false;
+        item.m_stack -= System.Math.Min(amount, item.m_stack);
+        if (item.m_stack <= 0) m_inventory.Remove(item);
+        return true;
+    }
+
     private IEnumerable<ItemDrop.ItemData> Stacks(ItemDrop.ItemData item) => m_inventory.Where(s =>
         s.m_shared.m_name == item.m_shared.m_name && s.m_quality == item.m_quality && s.m_stack < s.m_shared.m_maxStackSize);
 }

@@ -11,8 +11,9 @@ namespace Jotunn.Entities
         /// <summary>Adds a JSON object of `"token": "text"` pairs (tokens without '$') to the game's words.</summary>
         public void AddJsonFile(string language, string fileContent)
         {
-            foreach (var pair in JsonConvert.DeserializeObject<Dictionary<string, string>>(fileContent))
-                Localization.instance.AddWord(pair.Key, pair.Value);
+            var words = JsonConvert.DeserializeObject<Dictionary<string, string>>(fileContent);
+            foreach (var pair in words) Localization.instance.AddWord(pair.Key, pair.Value);
+            new BepInEx.Logging.ManualLogSource("Jotunn").LogInfo($"Loaded {words.Count} {language} texts");
         }
     }
 }
