@@ -618,9 +618,9 @@ internal sealed class ClientQuestState
         // The current location's page id rides along on gather and craft
         // claims while a quest with a site is active.
         var inSite = View.Quests.Any(q => q.Status == Quests.QuestStatus.Active && q.SiteId is not null);
-        // The location id is attached only to gather and craft claims, and only while some active
+        // The location id is attached only to gather, craft and kill claims, and only while some active
         // quest has a site; otherwise Site is null.
-        var atSiteHere = (kind is ClaimKind.Gather or ClaimKind.Craft) && inSite
+        var atSiteHere = (kind is ClaimKind.Gather or ClaimKind.Craft or ClaimKind.Kill) && inSite
             ? SitePresence.LocationIdAt(player.transform.position)
             : null;
 

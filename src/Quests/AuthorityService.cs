@@ -93,6 +93,8 @@ namespace WhisperOfTheWorld.Quests
                 engine.TickExpiry(worldNow);
                 TickSurvive(worldNow);
                 GenerateOffers(worldNow);
+                // Echoes and rumors come due with time alone, so every bound player's view is refreshed.
+                foreach (var b in bindings.Values) changedPlayers.Add(b.PlayerId);
             }
 
             FlushViews();
