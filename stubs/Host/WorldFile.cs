@@ -77,6 +77,8 @@ namespace WhisperOfTheWorld.Host
             public long Id = 1;
             public float X, Z;
             public List<ItemStack> Items = new List<ItemStack>();
+            /// <summary>Skill levels the character starts with.</summary>
+            public Dictionary<Skills.SkillType, float> Skills = new Dictionary<Skills.SkillType, float>();
         }
 
         public static WorldFile Load(string path) =>
@@ -199,7 +201,7 @@ namespace WhisperOfTheWorld.Host
             return go;
         }
 
-        /// <summary>The player's starting belongings.</summary>
+        /// <summary>The player's starting belongings and skills.</summary>
         public void Equip(Player player)
         {
             foreach (var i in Player.Items)
@@ -207,6 +209,11 @@ namespace WhisperOfTheWorld.Host
                 var item = player.GetInventory().AddItem(i.Prefab, i.Amount, 1, 0, player.GetPlayerID(), player.GetPlayerName(), false, true)
                     ?? throw new InvalidDataException($"player: item '{i.Prefab}' is unknown or does not fit");
                 if (i.Equip) player.EquipItem(player.GetInventory().GetAllItems().Find(x => x.m_shared == item.m_shared));
+            }
+            foreach (var s in Player.Skills)
+            {
+                player.GetSkills().RaiseSkill(s.Key, 0f);
+                player.GetSkills().GetSkillList().Find(x => x.m_info.m_skill == s.Key).m_level = s.Value;
             }
         }
     }
