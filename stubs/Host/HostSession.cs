@@ -85,15 +85,24 @@ namespace WhisperOfTheWorld.Host
 
             // The world starts (this host is its server) with its zones, clock and places.
             var state = LoadState();
-            var zn = ZNet.Start(new global::World(world.Name), world.Uid, true, options.Server, options.Server ? 1L : world.Player.Id);
+            // A client's session id is its own; the world's clock and keys are the server's.
+            bool client = options.Connect != null;
+            var zn = ZNet.Start(new global::World(world.Name), world.Uid, !client, options.Server,
+                options.Server ? 1L : client ? System.Random.Shared.NextInt64(2, long.MaxValue) : world.Player.Id);
             zn.SetNetTime(state?.Time ?? (world.StartDay + world.StartHour / 24.0) * world.DayLengthSeconds);
             var env = new GameObject("_Environment");
             env.AddComponent<EnvMan>().m_dayLengthSec = world.DayLengthSeconds;
             env.AddComponent<ZoneSystem>();
             var wild = env.AddComponent<SpawnSystem>();
             ZNetScene.SendAwake(env);
-            foreach (var key in state?.Keys ?? new List<string>()) ZoneSystem.instance.SetGlobalKey(key);
+            if (!client) foreach (var key in state?.Keys ?? new List<string>()) ZoneSystem.instance.SetGlobalKey(key);
             world.BuildWorld(scene, wild);
+            if (options.Server) zn.Listen(options.Port);
+            if (client)
+            {
+                int colon = options.Connect.LastIndexOf(':');
+                zn.Connect(options.Connect.Substring(0, Math.Max(0, colon)), int.Parse(options.Connect.Substring(colon + 1)), world.Player.Id, world.Player.Name);
+            }
             Say($"World '{world.Name}' (uid {world.Uid}). {Clock()}");
 
             if (!options.Server)
@@ -136,6 +145,7 @@ namespace WhisperOfTheWorld.Host
                     case "screen": Screen(); break;
                     case "inv": Inventory(); break;
                     case "map": Map(); break;
+                    case "save": ZNet.instance.Save(); Say("The world is saved."); break;
                     case "help": Say(Help); break;
                     case "quit": Quit(); return false;
                     default:
@@ -174,6 +184,7 @@ namespace WhisperOfTheWorld.Host
             if (ZNet.instance != null)
             {
                 ZNet.instance.Save();
+                ZNet.instance.Shutdown();
                 UnityEngine.Object.Destroy(ZNet.instance.gameObject);
                 ZNet.instance = null;
                 Frame();
@@ -198,6 +209,7 @@ namespace WhisperOfTheWorld.Host
             Time.deltaTime = FrameSeconds;
             Time.time = Time.realtimeSinceStartup = (float)clock;
             ZNet.instance?.SetNetTime(ZNet.instance.GetTimeSeconds() + FrameSeconds);
+            ZNet.instance?.UpdateNet();
             CreatureSpawner.UpdateSpawners();
             Send("Update");
             Input.EndFrame();
@@ -532,7 +544,7 @@ namespace WhisperOfTheWorld.Host
 
         private const string Help =
             "Commands: wow_... (console), wait S, sleep, goto X Z, enter, exit, kill PREFAB, pickup ITEM [N], craft ITEM [N],\n" +
-            "build PIECE, open, die [fall|drowning|burning|freezing|poison|PREFAB], key K[+K], pad B[+B], click LABEL, screen, inv, map, quit";
+            "build PIECE, open, die [fall|drowning|burning|freezing|poison|PREFAB], key K[+K], pad B[+B], click LABEL, screen, inv, map, save, quit";
 
         private static void Say(string text) => System.Console.Out.WriteLine(text);
 

@@ -53,16 +53,17 @@ namespace WhisperOfTheWorld.Host
                 System.Console.Error.WriteLine("usage: Host [--world FILE] [--data DIR] [--server] [--port N] [--connect 127.0.0.1:N] [--name NAME] [--id N]");
                 return 2;
             }
-            if (options.Connect != null)
-            {
-                System.Console.Error.WriteLine("--connect: joining a server is not available yet.");
-                return 2;
-            }
 
             var session = new HostSession();
-            session.Start(options);
+            try { session.Start(options); }
+            catch (Exception e) when (e is IOException || e is System.Net.Sockets.SocketException || e is FormatException)
+            {
+                System.Console.Error.WriteLine($"Cannot {(options.Server ? "listen on port " + options.Port : "join " + options.Connect)}: {e.Message}");
+                return 1;
+            }
+            bool online = options.Server || options.Connect != null;
             string line;
-            while ((line = System.Console.In.ReadLine()) != null)
+            while ((line = online ? NextLineRunningFrames(session) : System.Console.In.ReadLine()) != null)
             {
                 // A pasted or piped session shows each line as it is typed.
                 if (System.Console.IsInputRedirected) System.Console.Out.WriteLine("> " + line);
@@ -70,6 +71,32 @@ namespace WhisperOfTheWorld.Host
             }
             session.Quit();
             return 0;
+        }
+
+        private static System.Collections.Concurrent.BlockingCollection<string> typed;
+
+        /// <summary>
+        /// Online, the game goes on while nobody types: a frame runs every frame's time of real time (so peers'
+        /// messages are handled) until the next typed line, which a reader thread queues; null at the end of input.
+        /// </summary>
+        private static string NextLineRunningFrames(HostSession session)
+        {
+            if (typed == null)
+            {
+                typed = new System.Collections.Concurrent.BlockingCollection<string>();
+                new System.Threading.Thread(() =>
+                {
+                    string l;
+                    while ((l = System.Console.In.ReadLine()) != null) typed.Add(l);
+                    typed.CompleteAdding();
+                }) { IsBackground = true }.Start();
+            }
+            while (true)
+            {
+                if (typed.TryTake(out string line, (int)(HostSession.FrameSeconds * 1000))) return line;
+                if (typed.IsCompleted) return null;
+                session.Frame();
+            }
         }
     }
 }

@@ -70,6 +70,9 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; }
         public ConfigDescription Description { get; }
         public abstract object BoxedValue { get; set; }
+
+        /// <summary>Takes a value from its text without saving the file.</summary>
+        internal abstract void Load(string text);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -97,7 +100,7 @@ namespace BepInEx.Configuration
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
 
-        internal void Load(string text) => value = Clamp((T)ConfigFile.Parse(text, typeof(T)));
+        internal override void Load(string text) => value = Clamp((T)ConfigFile.Parse(text, typeof(T)));
 
         private T Clamp(T v) => Description.AcceptableValues == null ? v : (T)Description.AcceptableValues.Clamp(v);
     }
@@ -115,6 +118,8 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
+
+        internal IEnumerable<ConfigEntryBase> Entries => entries;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {

@@ -3,7 +3,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using Jotunn.Entities;
+using Jotunn.Managers;
 using UnityEngine;
 
 public class ZPackage
@@ -56,6 +60,8 @@ public class ZNetPeer
     public string m_playerName;
     public Vector3 m_refPos;
     public bool m_server;
+    /// <summary>The connection to this peer.</summary>
+    public ZSocket m_socket;
 }
 
 public class ZNet : MonoBehaviour
@@ -84,8 +90,146 @@ public class ZNet : MonoBehaviour
         new ZDOMan(uid);
         if (world != null) Directory.CreateDirectory(world.GetSaveDirectory(world.m_fileSource));
         instance = zn;
+        CustomRPC.Transport = (rpc, target, package) => instance?.SendRpc(rpc.Name, target, package.GetArray());
         return zn;
     }
+
+    // ----- The connections: frames of (kind, payload) over each peer's socket -----
+
+    private enum Msg : byte { Join = 1, Welcome, World, Pos, Rpc, Key }
+
+    private TcpListener listener;
+    private Vector3 sentPos;
+
+    /// <summary>Server: accepts clients on 127.0.0.1 at the port.</summary>
+    public void Listen(int port)
+    {
+        listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        Log($"Listening on 127.0.0.1:{port}.");
+    }
+
+    /// <summary>Client: joins the server as the player and takes its synced settings; its clock and keys follow each frame.</summary>
+    public void Connect(string host, int port, long playerId, string playerName)
+    {
+        var server = new ZNetPeer { m_socket = ZSocket.Connect(host, port) };
+        server.m_socket.Send(Pack(Msg.Join, w => { w.Write(uid); w.Write(playerId); w.Write(playerName ?? ""); }));
+        if (!server.m_socket.TryReceive(out byte[] welcome, 10000)) throw new IOException($"{host}:{port} did not answer.");
+        Handle(server, welcome);
+        m_peers.Add(server);
+        Log($"Connected to {host}:{port} as peer {uid}.");
+        SynchronizationManager.RaiseConfigurationSynchronized(true);
+    }
+
+    /// <summary>Each frame: takes new connections and every peer's frames; a server sends its clock and keys, a client its player's position.</summary>
+    public void UpdateNet()
+    {
+        while (listener != null && listener.Pending()) m_peers.Add(new ZNetPeer { m_socket = new ZSocket(listener.AcceptTcpClient()) });
+        foreach (var peer in m_peers.ToList())
+        {
+            while (peer.m_socket.TryReceive(out byte[] frame))
+            {
+                try { Handle(peer, frame); }
+                catch (Exception e) when (e is IOException || e is ArgumentException) { Log($"Undecodable frame from peer {peer.m_uid}: {e.Message}"); }
+            }
+            if (peer.m_socket.IsConnected) continue;
+            m_peers.Remove(peer);
+            peer.m_socket.Close();
+            Log(peer.m_server ? "The server closed the connection." : $"{peer.m_playerName} (peer {peer.m_uid}) left.");
+        }
+        if (isServer)
+        {
+            foreach (var peer in m_peers.Where(p => p.m_uid != 0))
+                peer.m_socket.Send(Pack(Msg.World, w => { w.Write(netTime); WriteList(w, ZoneSystem.instance?.GetGlobalKeys() ?? new List<string>()); }));
+        }
+        else if (Player.m_localPlayer != null && GetServerPeer() is ZNetPeer server && !Player.m_localPlayer.transform.position.Equals(sentPos))
+        {
+            sentPos = Player.m_localPlayer.transform.position;
+            server.m_socket.Send(Pack(Msg.Pos, w => { w.Write(sentPos.x); w.Write(sentPos.y); w.Write(sentPos.z); }));
+        }
+    }
+
+    /// <summary>Client: a global key set here is set by the server, whose keys come back to every client.</summary>
+    internal void SendGlobalKey(string name) => GetServerPeer()?.m_socket.Send(Pack(Msg.Key, w => w.Write(name)));
+
+    public void Shutdown()
+    {
+        listener?.Stop();
+        listener = null;
+        foreach (var peer in m_peers) peer.m_socket?.Close();
+        m_peers.Clear();
+    }
+
+    /// <summary>A routed RPC: a client sends everything to the server, which handles what is addressed to it and passes the rest on.</summary>
+    private void SendRpc(string name, long target, byte[] data) =>
+        (isServer ? GetPeer(target) : GetServerPeer())?.m_socket?.Send(RpcFrame(name, uid, target, data));
+
+    private void Handle(ZNetPeer peer, byte[] frame)
+    {
+        var r = new BinaryReader(new MemoryStream(frame));
+        switch ((Msg)r.ReadByte())
+        {
+            case Msg.Join when isServer:
+                peer.m_uid = r.ReadInt64();
+                peer.m_playerID = r.ReadInt64();
+                peer.m_playerName = r.ReadString();
+                var values = SynchronizationManager.GetAdminOnlyValues();
+                peer.m_socket.Send(Pack(Msg.Welcome, w => { w.Write(uid); w.Write(values.Count); foreach (var v in values) WriteList(w, v); }));
+                Log($"{peer.m_playerName} (id {peer.m_playerID}) joined as peer {peer.m_uid}.");
+                break;
+            case Msg.Welcome:
+                peer.m_uid = r.ReadInt64();
+                peer.m_server = true;
+                SynchronizationManager.ApplyAdminOnlyValues(Enumerable.Range(0, r.ReadInt32()).Select(_ => ReadList(r)).ToList());
+                break;
+            case Msg.World:
+                netTime = r.ReadDouble();
+                ZoneSystem.instance?.ResetGlobalKeys(ReadList(r));
+                break;
+            case Msg.Pos when isServer:
+                peer.m_refPos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                break;
+            case Msg.Key when isServer:
+                ZoneSystem.instance?.SetGlobalKey(r.ReadString());
+                break;
+            case Msg.Rpc:
+                string name = r.ReadString();
+                long sender = r.ReadInt64(), target = r.ReadInt64();
+                byte[] data = r.ReadBytes(r.ReadInt32());
+                if (isServer && peer.m_uid == 0) break;
+                if (isServer) sender = peer.m_uid;
+                if (isServer && target != uid) GetPeer(target)?.m_socket.Send(RpcFrame(name, sender, target, data));
+                else if (NetworkManager.Instance.Rpcs.TryGetValue(name, out var rpc))
+                {
+                    if (isServer) rpc.ReceiveAsServer(sender, new ZPackage(data));
+                    else rpc.ReceiveAsClient(sender, new ZPackage(data));
+                }
+                break;
+        }
+    }
+
+    private static byte[] RpcFrame(string name, long sender, long target, byte[] data) =>
+        Pack(Msg.Rpc, w => { w.Write(name); w.Write(sender); w.Write(target); w.Write(data.Length); w.Write(data); });
+
+    private static byte[] Pack(Msg kind, Action<BinaryWriter> write)
+    {
+        var stream = new MemoryStream();
+        var w = new BinaryWriter(stream);
+        w.Write((byte)kind);
+        write(w);
+        w.Flush();
+        return stream.ToArray();
+    }
+
+    private static void WriteList(BinaryWriter w, IList<string> items)
+    {
+        w.Write(items.Count);
+        foreach (string item in items) w.Write(item);
+    }
+
+    private static string[] ReadList(BinaryReader r) => Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadString()).ToArray();
+
+    private static void Log(string text) => new BepInEx.Logging.ManualLogSource("ZNet").LogInfo(text);
 
     /// <summary>Host: the game saves the world.</summary>
     public void Save() => WorldSaveStarted?.Invoke();

@@ -128,7 +128,19 @@ public class ZoneSystem : MonoBehaviour
     private void Awake() => instance = this;
 
     public bool GetGlobalKey(string name) => globalKeys.Contains(name);
-    public void SetGlobalKey(string name) => globalKeys.Add(name);
+    public void SetGlobalKey(string name)
+    {
+        if (ZNet.instance != null && !ZNet.instance.IsServer()) ZNet.instance.SendGlobalKey(name);
+        else globalKeys.Add(name);
+    }
+
+    /// <summary>Client: the server's keys replace this world's.</summary>
+    internal void ResetGlobalKeys(IEnumerable<string> keys)
+    {
+        globalKeys.Clear();
+        globalKeys.UnionWith(keys);
+    }
+
     public List<string> GetGlobalKeys() => globalKeys.ToList();
 
     public IEnumerable<LocationInstance> GetLocationList() => m_locationInstances;

@@ -36,6 +36,9 @@ namespace Jotunn.Utils
 
 namespace Jotunn.Managers
 {
+    using System.Collections.Generic;
+    using System.Linq;
+    using BepInEx.Configuration;
     using Jotunn.Utils;
 
     public static class PrefabManager
@@ -61,5 +64,21 @@ namespace Jotunn.Managers
         /// <summary>Host: the server's admin-only settings have reached this peer.</summary>
         public static void RaiseConfigurationSynchronized(bool initial) =>
             OnConfigurationSynchronized?.Invoke(null, new ConfigurationSynchronizationEventArgs { InitialSynchronization = initial });
+
+        /// <summary>Server: the admin-only settings of the loaded plug-ins, each as (section, key, value).</summary>
+        public static List<string[]> GetAdminOnlyValues() =>
+            AdminOnly().Select(e => new[] { e.Section, e.Key, ConfigFile.Format(e.BoxedValue) }).ToList();
+
+        /// <summary>Client: takes the server's values of the admin-only settings, in memory.</summary>
+        public static void ApplyAdminOnlyValues(List<string[]> values)
+        {
+            var entries = AdminOnly().ToList();
+            foreach (var v in values) entries.Find(e => e.Section == v[0] && e.Key == v[1])?.Load(v[2]);
+        }
+
+        private static IEnumerable<ConfigEntryBase> AdminOnly() =>
+            UnityEngine.Object.FindObjectsByType<BepInEx.BaseUnityPlugin>(UnityEngine.FindObjectsSortMode.None)
+                .SelectMany(p => p.Config.Entries)
+                .Where(e => e.Description.Tags.OfType<ConfigurationManagerAttributes>().Any(a => a.IsAdminOnly));
     }
 }
