@@ -615,7 +615,7 @@ internal sealed class ClientQuestState
         var player = Player.m_localPlayer;
         if (player is null) return;
 
-        // The current location's page id rides along on gather and craft
+        // The current location's page id rides along on gather, craft and kill
         // claims while a quest with a site is active.
         var inSite = View.Quests.Any(q => q.Status == Quests.QuestStatus.Active && q.SiteId is not null);
         // The location id is attached only to gather, craft and kill claims, and only while some active
