@@ -36,7 +36,6 @@ namespace WhisperOfTheWorld.Host
         private string savePath;
 
         public bool IsRunning => running == this;
-        public WorldFile World => world;
 
         public void Start(HostOptions options)
         {
@@ -197,7 +196,7 @@ namespace WhisperOfTheWorld.Host
         }
 
         /// <summary>Runs frames for the given game seconds.</summary>
-        public void RunFrames(float seconds)
+        private void RunFrames(float seconds)
         {
             for (int i = 0, n = Math.Max(1, (int)Math.Round(seconds / FrameSeconds)); i < n; i++) Frame();
         }
@@ -206,7 +205,6 @@ namespace WhisperOfTheWorld.Host
         public void Frame()
         {
             clock += FrameSeconds;
-            Time.deltaTime = FrameSeconds;
             Time.time = Time.realtimeSinceStartup = (float)clock;
             ZNet.instance?.SetNetTime(ZNet.instance.GetTimeSeconds() + FrameSeconds);
             ZNet.instance?.UpdateNet();
@@ -585,17 +583,8 @@ namespace WhisperOfTheWorld.Host
 
             public void Restore(Player player)
             {
-                foreach (var i in Items)
-                {
-                    var item = player.GetInventory().AddItem(i.Prefab, i.Stack, i.Quality, 0, player.GetPlayerID(), player.GetPlayerName(), false, true);
-                    if (i.Equipped && item != null) player.EquipItem(player.GetInventory().GetAllItems().Find(x => x.m_shared == item.m_shared));
-                }
-                foreach (var s in Skills)
-                {
-                    player.GetSkills().RaiseSkill(s.Key, 0f);
-                    var skill = player.GetSkills().GetSkillList().Find(x => x.m_info.m_skill == s.Key);
-                    if (skill != null) skill.m_level = s.Value;
-                }
+                foreach (var i in Items) WorldFile.Give(player, i.Prefab, i.Stack, i.Quality, i.Equipped);
+                WorldFile.SetSkills(player, Skills);
                 foreach (var d in CustomData) player.m_customData[d.Key] = d.Value;
             }
         }

@@ -205,15 +205,27 @@ namespace WhisperOfTheWorld.Host
         public void Equip(Player player)
         {
             foreach (var i in Player.Items)
-            {
-                var item = player.GetInventory().AddItem(i.Prefab, i.Amount, 1, 0, player.GetPlayerID(), player.GetPlayerName(), false, true)
-                    ?? throw new InvalidDataException($"player: item '{i.Prefab}' is unknown or does not fit");
-                if (i.Equip) player.EquipItem(player.GetInventory().GetAllItems().Find(x => x.m_shared == item.m_shared));
-            }
-            foreach (var s in Player.Skills)
+                if (Give(player, i.Prefab, i.Amount, 1, i.Equip) == null)
+                    throw new InvalidDataException($"player: item '{i.Prefab}' is unknown or does not fit");
+            SetSkills(player, Player.Skills);
+        }
+
+        /// <summary>Puts a stack of the item into the player's inventory, in hand if asked; null when it is unknown or does not fit.</summary>
+        internal static ItemDrop.ItemData Give(Player player, string prefab, int amount, int quality, bool equip)
+        {
+            var item = player.GetInventory().AddItem(prefab, amount, quality, 0, player.GetPlayerID(), player.GetPlayerName(), false, true);
+            // The stack may have joined one already held: the held one goes into the hand.
+            if (equip && item != null) player.EquipItem(player.GetInventory().GetAllItems().Find(x => x.m_shared == item.m_shared));
+            return item;
+        }
+
+        internal static void SetSkills(Player player, Dictionary<Skills.SkillType, float> levels)
+        {
+            foreach (var s in levels)
             {
                 player.GetSkills().RaiseSkill(s.Key, 0f);
-                player.GetSkills().GetSkillList().Find(x => x.m_info.m_skill == s.Key).m_level = s.Value;
+                var skill = player.GetSkills().GetSkillList().Find(x => x.m_info.m_skill == s.Key);
+                if (skill != null) skill.m_level = s.Value;
             }
         }
     }

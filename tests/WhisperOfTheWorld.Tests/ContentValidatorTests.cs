@@ -87,8 +87,9 @@ namespace WhisperOfTheWorld.Tests
         public void A_structural_rule_reports_its_error(string edits, string path, string message)
         {
             var pack = PackFolder.Edit(edits).ToObject<QuestPack>();
+            var settings = PackFolder.Settings();
 
-            var issues = ContentValidator.ValidateStructure(pack, "p.json", 1, PackFolder.Settings().KnownBiomes, 200, PackFolder.Settings().KnownSkills);
+            var issues = ContentValidator.ValidateStructure(pack, "p.json", settings.SupportedSchema, settings.KnownBiomes, settings.MaxRewardAmount, settings.KnownSkills);
 
             Assert.Contains(issues, i => i.Severity == IssueSeverity.Error && i.Path == path && i.Message.Contains(message));
         }

@@ -21,11 +21,21 @@ namespace WhisperOfTheWorld.Tests
 
         public HostRun(string dataDir = null, Action<HostOptions> configure = null)
         {
-            DataDir = dataDir ?? Directory.CreateTempSubdirectory("wow-host").FullName;
+            DataDir = dataDir ?? NewData();
             var options = new HostOptions { DataDir = DataDir };
             configure?.Invoke(options);
             System.Console.SetOut(output);
             session.Start(options);
+        }
+
+        /// <summary>A fresh data folder whose config file holds these lines (none: the defaults).</summary>
+        public static string NewData(string config = null)
+        {
+            string data = Directory.CreateTempSubdirectory("wow-host").FullName;
+            if (config == null) return data;
+            Directory.CreateDirectory(Path.Combine(data, "config"));
+            File.WriteAllText(Path.Combine(data, "config", "codex.whisperoftheworld.cfg"), config);
+            return data;
         }
 
         /// <summary>Types each line and returns what was printed meanwhile.</summary>

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace WhisperOfTheWorld.Tests
@@ -11,13 +10,7 @@ namespace WhisperOfTheWorld.Tests
                                      "[7 - Progression]\nEnforceBiomeProgression = false\n[6 - Places]\nSiteMinGapSeconds = 0\n";
 
         /// <summary>A session on a fresh data folder whose config file holds these lines.</summary>
-        private static HostRun Start(string config)
-        {
-            string data = Directory.CreateTempSubdirectory("wow-places").FullName;
-            Directory.CreateDirectory(Path.Combine(data, "config"));
-            File.WriteAllText(Path.Combine(data, "config", "codex.whisperoftheworld.cfg"), config);
-            return new HostRun(data);
-        }
+        private static HostRun Start(string config) => new HostRun(HostRun.NewData(config));
 
         [Fact]
         public void WalkingByAPlaceOffersItAndWalkingAwayWithdrawsIt()

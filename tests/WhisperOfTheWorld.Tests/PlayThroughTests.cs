@@ -12,16 +12,6 @@ namespace WhisperOfTheWorld.Tests
         /// <summary>No offer comes by itself (the interval is far longer than any test), so only forced offers open windows.</summary>
         private const string Quiet = "[1 - Server]\nOfferIntervalMinutes = 600\nMainQuestDelaySeconds = 0\n";
 
-        /// <summary>A fresh data folder whose config file holds these lines (none: the defaults).</summary>
-        private static string Data(string config = null)
-        {
-            string data = Directory.CreateTempSubdirectory("wow-play").FullName;
-            if (config == null) return data;
-            Directory.CreateDirectory(Path.Combine(data, "config"));
-            File.WriteAllText(Path.Combine(data, "config", "codex.whisperoftheworld.cfg"), config);
-            return data;
-        }
-
         private static string Offer(string id) => "wow_offer " + id;
 
         /// <summary>Types the lines; returns what the player sees, without the log's lines.</summary>
@@ -32,7 +22,7 @@ namespace WhisperOfTheWorld.Tests
         public void OffersComeByThemselvesAndAreAnsweredByButtonKeyAndPad()
         {
             // Default offer timing; an ignored quest may come back at once, so the one that comes by itself can be ignored.
-            using var run = new HostRun(Data("[1 - Server]\nIgnoreCooldownDays = 0\n"));
+            using var run = new HostRun(HostRun.NewData("[1 - Server]\nIgnoreCooldownDays = 0\n"));
             string first = Play(run, "wait 15", "screen", "key Return");
             Assert.Contains("[hud center] The story goes on: a new chapter awaits in your journal.", first);
             Assert.Contains("| A quest is offered\n| The Stag of Thunder\n| Story\n| Deer graze where the thunder once walked.", first);
@@ -66,7 +56,7 @@ namespace WhisperOfTheWorld.Tests
         [Fact]
         public void TheJournalOpensTurnsTabsAndPagesSelectsAnswersAndAbandons()
         {
-            using var run = new HostRun(Data(Quiet));
+            using var run = new HostRun(HostRun.NewData(Quiet));
             Play(run, Offer("side_homestead"), "wait 2", "key Escape", Offer("side_first_night"), "wait 2", "key Escape",
                 Offer("side_boar_hunt"), "wait 2", "key Escape", Offer("dyn_greyling_raid"), "wait 2", "key Escape",
                 Offer("side_first_weapon"), "wait 2", "key Return", Offer("side_supplies"), "wait 2", "key Return");
@@ -108,7 +98,7 @@ namespace WhisperOfTheWorld.Tests
         [Fact]
         public void PlayingKillingGatheringCraftingBuildingExploringAndSurvivingFinishesQuests()
         {
-            using var run = new HostRun(Data(Quiet));
+            using var run = new HostRun(HostRun.NewData(Quiet));
             string main = Play(run, Offer("main_eikthyr"), "wait 2", "key Return", "wait 1",
                 "kill Deer", "kill Deer", "kill Deer", "pickup TrophyDeer 2", "wait 1", "key J", "screen", "key J", "kill Eikthyr");
             Assert.Contains("[hud] The Stag of Thunder: 1/3", main);
@@ -140,7 +130,7 @@ namespace WhisperOfTheWorld.Tests
         public void RewardsFillTheInventoryDropWhenFullAndFollowTheSkills()
         {
             // A character who fights with a bow and has mastered woodcutting, a club in hand.
-            string data = Data(Quiet);
+            string data = HostRun.NewData(Quiet);
             var world = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "world.json")));
             world["player"]["skills"] = new JObject { ["Bows"] = 20, ["WoodCutting"] = 100 };
             string worldPath = Path.Combine(data, "world.json");
@@ -168,7 +158,7 @@ namespace WhisperOfTheWorld.Tests
         [Fact]
         public void BossKillsPayByTierAndOpenTheBiomeOnlyAfterTheCharactersOwnBossQuest()
         {
-            using var run = new HostRun(Data(Quiet));
+            using var run = new HostRun(HostRun.NewData(Quiet));
             string locked = Play(run, "goto 1000 0", "wait 3", "goto 0 0", "kill Eikthyr", "goto 1000 0", "wait 3", Offer("side_forest_vigil"));
             Assert.Contains("[hud center] The Black Forest is not open to you yet: defeat Eikthyr first.", locked);
             Assert.Contains("[hud center] Eikthyr falls to you for the first time!\n[hud] Reward: Clubs +1 level(s)\n[hud] Reward: Clubs +0.5 level(s)", locked);
@@ -187,7 +177,7 @@ namespace WhisperOfTheWorld.Tests
         [Fact]
         public void OffersExpireAndIgnoredOrAbandonedQuestsComeBackAfterTheirCooldown()
         {
-            using var run = new HostRun(Data(Quiet + "OfferTtlDays = 0.1\nIgnoreCooldownDays = 0.1\nAbandonCooldownDays = 0.1\n"));
+            using var run = new HostRun(HostRun.NewData(Quiet + "OfferTtlDays = 0.1\nIgnoreCooldownDays = 0.1\nAbandonCooldownDays = 0.1\n"));
             string expired = Play(run, Offer("side_neck_hunt"), "wait 2", "screen", "wait 200", "screen", "key J", "key Q", "key Q", "screen", "key Escape");
             Assert.Contains("| Shore Snappers\n| Side", expired);
             Assert.Contains("| Expires in ~3h", expired);
@@ -213,7 +203,7 @@ namespace WhisperOfTheWorld.Tests
         [Fact]
         public void KillsBiomesCraftsBuildsAndDeathsAreRemembered()
         {
-            using var run = new HostRun(Data(Quiet));
+            using var run = new HostRun(HostRun.NewData(Quiet));
             string shown = Play(run, "kill Boar", "kill Boar", "craft Club", "build fire_pit", "goto 1000 0", "wait 3", "goto 0 0", "die fall",
                 "wow_memory", "key J", "key Q", "screen");
             Assert.Contains("  build: any=1, fire_pit=1\n  craft: Club=1, any=1\n  death: Meadows=1, any=1\n  kill: $enemy_boar=2, any=2", shown);
@@ -226,7 +216,7 @@ namespace WhisperOfTheWorld.Tests
         [Fact]
         public void QuestsProgressMemoryAndRewardsSurviveARestartAndACorruptSave()
         {
-            string data = Data(Quiet);
+            string data = HostRun.NewData(Quiet);
             using (var run = new HostRun(data))
             {
                 string played = Play(run, Offer("side_neck_hunt"), "wait 2", "key Return", "wait 1", "kill Neck",

@@ -120,7 +120,7 @@ public class Humanoid : Character
     protected override void Awake()
     {
         base.Awake();
-        m_inventory = new Inventory("Inventory", 8, 4);
+        m_inventory = new Inventory(8, 4);
     }
 
     public Inventory GetInventory() => m_inventory;

@@ -19,12 +19,7 @@ public class Minimap : MonoBehaviour
     public class PinData
     {
         public string m_name;
-        public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
-        public long m_ownerID;
-        public Splatform.PlatformUserID m_author;
     }
 
     public static Minimap instance;
@@ -39,7 +34,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID, Splatform.PlatformUserID author)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        var pin = new PinData { m_pos = pos, m_name = name };
         m_pins.Add(pin);
         return pin;
     }
@@ -168,6 +163,8 @@ public class ZInput
     /// <summary>Host: the frame is over; every button is released.</summary>
     public static void EndFrame() => down.Clear();
 
+    /// <summary>A mod button's key; while a custom GUI blocks input, only a button active in it fires.</summary>
     private static bool Bound(string name, System.Func<KeyCode, bool> key) =>
-        InputManager.Instance.Buttons.TryGetValue(name, out var button) && button.Config != null && key(button.Config.Value);
+        InputManager.Instance.Buttons.TryGetValue(name, out var button) && button.Config != null
+        && (button.ActiveInCustomGUI || !GUIManager.IsInputBlocked) && key(button.Config.Value);
 }

@@ -54,13 +54,7 @@ public class Inventory
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private readonly int slots;
 
-    public Inventory(string name, int width, int height)
-    {
-        m_name = name;
-        slots = width * height;
-    }
-
-    public string m_name;
+    public Inventory(int width, int height) => slots = width * height;
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
@@ -153,7 +147,7 @@ public class Container : MonoBehaviour
 
     private Inventory m_inventory;
 
-    private void Awake() => m_inventory = new Inventory(m_name, m_width, m_height);
+    private void Awake() => m_inventory = new Inventory(m_width, m_height);
 
     public Inventory GetInventory() => m_inventory;
 }
@@ -162,24 +156,15 @@ public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
 
-    /// <summary>The chest shown beside the player's inventory; null when the screen is closed or shows no chest.</summary>
-    public Container m_currentContainer;
     private bool visible;
 
     private void Awake() => instance = this;
 
     public static bool IsVisible() => instance != null && instance.visible;
 
+    /// <summary>Opens the inventory screen, with the chest beside the player's inventory.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Show(Container container)
-    {
-        visible = true;
-        m_currentContainer = container;
-    }
+    public void Show(Container container) => visible = true;
 
-    public void Hide()
-    {
-        visible = false;
-        m_currentContainer = null;
-    }
+    public void Hide() => visible = false;
 }

@@ -29,15 +29,13 @@ namespace Jotunn.Managers
 
         private readonly List<ConsoleCommand> commands = new List<ConsoleCommand>();
 
-        public IReadOnlyList<ConsoleCommand> CustomCommands => commands;
-
         /// <summary>Adds the command unless one of that name is already there.</summary>
         public void AddConsoleCommand(ConsoleCommand cmd)
         {
             if (Find(cmd.Name) == null) commands.Add(cmd);
         }
 
-        public ConsoleCommand Find(string name) =>
+        private ConsoleCommand Find(string name) =>
             commands.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Runs a typed line (`name arg1 arg2 ...`) if it names a command; false if none has that name.</summary>

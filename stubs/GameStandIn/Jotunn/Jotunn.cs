@@ -18,14 +18,10 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class NetworkCompatibilityAttribute : Attribute
     {
+        /// <summary>The stand-in network joins every peer, so nothing reads the levels.</summary>
         public NetworkCompatibilityAttribute(CompatibilityLevel enforce, VersionStrictness strictness)
         {
-            EnforceModOnClients = enforce;
-            EnforceSameVersion = strictness;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
     }
 
     public class ConfigurationSynchronizationEventArgs : EventArgs

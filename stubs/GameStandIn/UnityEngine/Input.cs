@@ -25,19 +25,16 @@ namespace UnityEngine
 
     public static class Input
     {
+        /// <summary>Keys pressed in this frame; the host holds a key only for the frame it goes down in.</summary>
         private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKey(KeyCode key) => held.Contains(key);
+        public static bool GetKey(KeyCode key) => down.Contains(key);
 
         /// <summary>Host: the key goes down in this frame.</summary>
-        public static void Press(KeyCode key) { down.Add(key); held.Add(key); }
-
-        /// <summary>Host: the key is held during this frame.</summary>
-        public static void Hold(KeyCode key) => held.Add(key);
+        public static void Press(KeyCode key) => down.Add(key);
 
         /// <summary>Host: the frame is over; every key is released.</summary>
-        public static void EndFrame() { down.Clear(); held.Clear(); }
+        public static void EndFrame() => down.Clear();
     }
 }

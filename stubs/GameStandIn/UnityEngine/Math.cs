@@ -15,7 +15,6 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
 
@@ -23,7 +22,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public override string ToString() => $"({x:0.0}, {y:0.0}, {z:0.0})";
     }
 
     /// <summary>A rotation about the vertical axis only: all that the game's flat world needs.</summary>
@@ -31,7 +29,6 @@ namespace UnityEngine
     {
         public float yawDegrees;
         public static Quaternion identity => new Quaternion();
-        public static Quaternion Euler(float x, float y, float z) => new Quaternion { yawDegrees = y };
 
         public static Vector3 operator *(Quaternion q, Vector3 v)
         {
@@ -79,11 +76,10 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Game and real time, advanced by the host's frames.</summary>
+    /// <summary>Real time, advanced by the host's frames.</summary>
     public static class Time
     {
         public static float time { get; set; }
-        public static float deltaTime { get; set; }
         public static float realtimeSinceStartup { get; set; }
     }
 }

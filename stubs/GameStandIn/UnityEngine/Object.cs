@@ -44,8 +44,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
-
         public override bool Equals(object other) => other is Object o && this == o;
         public override int GetHashCode() => instanceId;
         public override string ToString() => name ?? GetType().Name;
@@ -60,12 +58,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
