@@ -1376,7 +1376,8 @@ namespace WhisperOfTheWorld.Quests
             m.Remember(ChronicleKind.Cleared, opportunityId, m.Add(MemoryKeys.Of("clear", opportunityId), 1), now);
         }
 
-        // A prefab name in a memory key becomes its catalog token; "any" and tokens stay as they are.
+        // A creature's prefab name in a kill: or boss: key becomes its catalog token, as kills are
+        // remembered; craft: and build: keys keep the prefab name they are remembered under.
         public string ResolveMemoryKey(string key)
         {
             int colon = key?.IndexOf(':') ?? -1;
@@ -1390,8 +1391,6 @@ namespace WhisperOfTheWorld.Quests
             switch (family)
             {
                 case "kill": case "boss": canonical = catalog?.GetCreatureToken(token); break;
-                case "build": canonical = catalog?.GetPieceToken(token); break;
-                case "craft": canonical = catalog?.GetItemToken(token); break;
             }
             return canonical == null ? key : MemoryKeys.Of(family, canonical);
         }

@@ -214,6 +214,18 @@ namespace WhisperOfTheWorld.Tests
         }
 
         [Fact]
+        public void APacksCraftAndBuildMemoryConditionsReadWhatWasRemembered()
+        {
+            using var run = new HostRun(HostRun.NewData(Quiet));
+            var pack = PackFolder.Edit("packId='my_pack';opportunities=[];quests[0].eligibility={'memory':[{'key':'craft:Club','min':1},{'key':'build:wood_wall','min':1}]}");
+            File.WriteAllText(Path.Combine(run.DataDir, "config", "WhisperOfTheWorld", "packs", "my_pack.json"), pack.ToString());
+            Play(run, "wow_reload");
+            Assert.Contains("  - q1: memory craft:Club = 0 (needs >= 1)", Play(run, "wow_offer_debug"));
+            Assert.Contains("  - q1: memory build:wood_wall = 0 (needs >= 1)", Play(run, "craft Club", "wow_memory", "wow_offer_debug"));
+            Assert.Contains("  + q1: ", Play(run, "build wood_wall", "wow_memory", "wow_offer_debug"));
+        }
+
+        [Fact]
         public void QuestsProgressMemoryAndRewardsSurviveARestartAndACorruptSave()
         {
             string data = HostRun.NewData(Quiet);
