@@ -156,7 +156,7 @@ namespace WhisperOfTheWorld.Tests
             using var run = new HostRun();
             string shown = run.Type("wow_export_catalog");
             string dir = Path.Combine(run.DataDir, "config", "WhisperOfTheWorld");
-            Assert.Contains("Exported 32 items, 12 creatures, 7 pieces to " + Path.Combine(dir, "catalog-export.json"), shown);
+            Assert.Contains("Exported 32 items, 14 creatures, 7 pieces to " + Path.Combine(dir, "catalog-export.json"), shown);
             var catalog = JObject.Parse(File.ReadAllText(Path.Combine(dir, "catalog-export.json")));
             var world = JObject.Parse(File.ReadAllText(Path.Combine(dir, "world-data.json")));
             Assert.Equal("$item_coins", (string)catalog["items"]["Coins"]);

@@ -55,8 +55,8 @@ namespace WhisperOfTheWorld.Tests
             Assert.Contains("[hud center] You left too soon. Quest failed: Secrets of the Dolmen", run.Type("wait 5"));
 
             string crypt = run.Type("kill Eikthyr", "goto -640 -1214", "wait 3", "key J", "click Accept", "enter", "wait 5", "key J", "screen", "key Escape",
-                "kill Skeleton", "kill Skeleton", "kill Skeleton", "pickup Coins 5", "goto -640 -1200", "open", "wait 3", "exit", "wait 5");
-            Assert.Contains("| Into the Burial Chambers  (2/3)\n|    • Kill Skeleton at this place  0/3\n|    • Open the chests at this place  0/1\n|    • Take Coins  0/5", crypt);
+                "kill Skeleton", "kill Skeleton", "kill Skeleton", "pickup BoneFragments 5", "goto -640 -1200", "open", "wait 3", "exit", "wait 5");
+            Assert.Contains("| Into the Burial Chambers  (2/3)\n|    • Kill Skeleton at this place  0/3\n|    • Open the chests at this place  0/1\n|    • Take Bone fragments  0/5", crypt);
             Assert.Contains("[hud] Into the Burial Chambers: 2/3", crypt);
             Assert.Contains("[hud center] Quest completed: Into the Burial Chambers", crypt);
 
