@@ -383,7 +383,7 @@ namespace WhisperOfTheWorld.Quests
             {
                 var peer = ZNet.instance.GetPeer(sender);
                 if (peer == null) return;
-                if (peer.m_playerID != 0 && peer.m_playerID != hello.PlayerId)
+                if (peer.m_playerID != hello.PlayerId)
                 {
                     Log.Warning($"Peer {sender} claimed player {hello.PlayerId} but the game reports {peer.m_playerID}; rejected.");
                     return;

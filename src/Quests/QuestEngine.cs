@@ -2325,10 +2325,12 @@ namespace WhisperOfTheWorld.Quests
                 {
                     quest.StageIndex = next;
                     // Per-stage state is cleared, so progress, watches, overrides and targets
-                    // never leak into the next stage.
+                    // never leak into the next stage. Requirements set for "Killer" objectives
+                    // stay, as in StartQuest.
                     quest.Progress.Clear();
                     quest.Watch.Clear();
-                    quest.RequiredOverride.Clear();
+                    foreach (var id in quest.RequiredOverride.Keys.ToList())
+                        if (!template.Stages.SelectMany(s => s.Objectives).Any(o => o.Id == id && o.Target == "Killer")) quest.RequiredOverride.Remove(id);
                     quest.SiteTargets.Clear();
                     Touch(data);
                     sink.Notice(data.PlayerId, "$wow_msg_stage " + template.TitleKey, false, false);

@@ -73,6 +73,15 @@ namespace WhisperOfTheWorld.Tests
                 server.WaitFor("Player bound: Mallory (303) via 999.");
                 alice.WaitFor("Ignored quest message from non-server peer 999.");
             }
+            // A peer whose character id the game has not reported yet cannot claim Alice's.
+            using (var early = new TcpClient("127.0.0.1", port))
+            {
+                var w = new BinaryWriter(early.GetStream());
+                Frame(w, 1, b => { b.Write(998L); b.Write(0L); b.Write("Eve"); });
+                Frame(w, 5, Rpc(1L, 1, 1, "{\"playerId\":101,\"name\":\"Eve\"}"));
+                server.WaitFor("Peer 998 claimed player 101 but the game reports 0; rejected.");
+            }
+            Assert.DoesNotContain("Player bound: Eve", server.All);
             Assert.Contains("Ignored message with protocol 2 (expected 1).", server.All);
             Assert.Single(Regex.Matches(server.All, "Player bound: Mallory"));
 
