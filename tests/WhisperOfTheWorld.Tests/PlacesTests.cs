@@ -1,5 +1,4 @@
 using System.IO;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace WhisperOfTheWorld.Tests
@@ -110,11 +109,11 @@ namespace WhisperOfTheWorld.Tests
             Assert.Contains("[hud center] Quest completed: Rematch", lost);
 
             // A reunion whose Killer objective waits in a later stage still needs only the one marked foe.
-            string pack = "{'schemaVersion':1,'packId':'my_pack','revision':1,'opportunities':[],'quests':[{'id':'echo_ambush','revision':1,'category':'Side',"
-                + "'echoOnly':true,'echoCauses':['Creature'],'titleKey':'$wow_q_echo_rematch','eligibility':{'biomes':['Meadows']},'stages':[{'id':'torch','next':'rematch',"
-                + "'objectives':[{'id':'torch','type':'Craft','target':'Torch','required':1}]},{'id':'rematch','objectives':[{'id':'killer','type':'Kill','target':'Killer','required':3}]}],"
-                + "'rewards':[{'id':'r1','type':'Item','prefab':'Coins','amount':5,'quality':1}]}]}";
-            File.WriteAllText(Path.Combine(run.DataDir, "config", "WhisperOfTheWorld", "packs", "my_pack.json"), JObject.Parse(pack).ToString());
+            var pack = PackFolder.Edit("packId='my_pack';opportunities=[];quests=[{'id':'echo_ambush','revision':1,'category':'Side','echoOnly':true,'echoCauses':['Creature'],"
+                + "'titleKey':'$wow_q_echo_rematch','eligibility':{'biomes':['Meadows']},'stages':[{'id':'torch','next':'rematch','objectives':[{'id':'torch','type':'Craft',"
+                + "'target':'Torch','required':1}]},{'id':'rematch','objectives':[{'id':'killer','type':'Kill','target':'Killer','required':3}]}],"
+                + "'rewards':[{'id':'r1','type':'Item','prefab':'Coins','amount':5,'quality':1}]}]");
+            File.WriteAllText(Path.Combine(run.DataDir, "config", "WhisperOfTheWorld", "packs", "my_pack.json"), pack.ToString());
             string staged = run.Type("wow_reload", "goto -50 50", "die Neck", "wait 20", "goto -50 55", "wait 3", "craft Torch", "kill Neck");
             Assert.Contains("[hud] New stage: Rematch", staged);
             Assert.Contains("[hud center] Quest completed: Rematch", staged);
