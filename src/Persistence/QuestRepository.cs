@@ -164,11 +164,11 @@ namespace WhisperOfTheWorld.Persistence
 
             // Schema 1 is the newest this code writes; anything higher is loaded but never saved
             // over.
-            if (save.SchemaVersion > 1)
+            if (save.SchemaVersion > QuestWorldSave.CurrentSchema)
             {
                 // Written by a newer build: load it, but never write over it.
                 ReadOnly = true;
-                Log.Error($"Quest save schema {save.SchemaVersion} is newer than this mod ({1}). " +
+                Log.Error($"Quest save schema {save.SchemaVersion} is newer than this mod ({QuestWorldSave.CurrentSchema}). " +
                           "Loaded read-only: progress will NOT be saved. Update the mod.");
             }
             if (save.WorldUid != 0 && worldUid != 0 && save.WorldUid != worldUid)

@@ -149,7 +149,7 @@ namespace WhisperOfTheWorld.Quests
                 SkillRewardMultiplier = () => config.SkillRewardMultiplier.Value,
                 MaxSkillLevelsPerReward = () => config.MaxSkillLevelsPerReward.Value,
                 AdaptiveSkillRewards = () => config.AdaptiveSkillRewards.Value,
-                BossCreditByParticipation = () => config.BossCredit.Value == global::WhisperOfTheWorld.Core.Config.BossCreditMode.Participation,
+                BossCreditByParticipation = () => config.BossCredit.Value == BossCreditMode.Participation,
                 CountPreviousBossDefeats = () => config.CountPreviousBossDefeats.Value,
                 BossKillRewardsEnabled = () => config.EnableBossKillRewards.Value,
                 BossFirstKillLevels = config.FirstKillLevelsFor,
@@ -346,7 +346,7 @@ namespace WhisperOfTheWorld.Quests
 
         private PlayerContext ContextFor(long sender, Binding binding)
         {
-            if (sender == long.MinValue) // local player
+            if (sender == QuestNetwork.LocalSender) // local player
             {
                 var local = WorldReader.CaptureLocalPlayer();
                 if (local != null) local.PlayerId = binding.PlayerId;
@@ -379,7 +379,7 @@ namespace WhisperOfTheWorld.Quests
         private void HandleHello(long sender, HelloMessage hello)
         {
             if (hello == null || hello.PlayerId == 0) return;
-            if (sender != long.MinValue)
+            if (sender != QuestNetwork.LocalSender)
             {
                 var peer = ZNet.instance.GetPeer(sender);
                 if (peer == null) return;
@@ -396,7 +396,7 @@ namespace WhisperOfTheWorld.Quests
             string displayName = string.IsNullOrEmpty(hello.Name) ? hello.PlayerId.ToString() : hello.Name;
             bindings[sender] = new Binding { PlayerId = hello.PlayerId, Name = displayName };
             engine.GetOrCreatePlayer(hello.PlayerId, displayName);
-            Log.Info($"Player bound: {displayName} ({hello.PlayerId}) via {(sender == long.MinValue ? "local" : sender.ToString())}.");
+            Log.Info($"Player bound: {displayName} ({hello.PlayerId}) via {(sender == QuestNetwork.LocalSender ? "local" : sender.ToString())}.");
             if (!string.IsNullOrEmpty(hello.ContentFingerprint) && hello.ContentFingerprint != content.Fingerprint)
                 Log.Warning(displayName + " has different content packs (" + hello.ContentFingerprint
                     + ") than the server (" + content.Fingerprint + "). Server content is used.");
@@ -423,7 +423,7 @@ namespace WhisperOfTheWorld.Quests
             if (claim == null || !bindings.TryGetValue(sender, out var binding)) return;
             var ctx = ContextFor(sender, binding);
             // Biome claims must match where the server sees the player.
-            if (sender != long.MinValue && ctx?.Biome != null)
+            if (sender != QuestNetwork.LocalSender && ctx?.Biome != null)
             {
                 if (claim.Kind == ClaimKind.Explore &&
                     !string.Equals(claim.Target, ctx.Biome, StringComparison.OrdinalIgnoreCase))
