@@ -359,7 +359,7 @@ namespace WhisperOfTheWorld.Quests
                     if (!settings.SkillRewardsEnabled()) return null;
                     // Levels are scaled, capped per reward and rounded to 3 decimals. A result of
                     // 0 or less drops the reward.
-                    float levels = (float)Math.Min(r.Levels * settings.SkillRewardMultiplier(),
+                    float levels = Math.Min(r.Levels * settings.SkillRewardMultiplier(),
                         settings.MaxSkillLevelsPerReward());
                     if (levels <= 0f) return null;
                     // Adaptive skills fall back to the static skill when adaptation is off.
@@ -583,13 +583,13 @@ namespace WhisperOfTheWorld.Quests
             }
             // Without any census the refill cannot be judged, so the place stays closed.
             if (!s.CensusCreatures.HasValue && !s.CensusChests.HasValue) return "completed; the place was not measured yet";
-            int now_ = s.CensusCreatures.GetValueOrDefault() + s.CensusChests.GetValueOrDefault();
+            int current = s.CensusCreatures.GetValueOrDefault() + s.CensusChests.GetValueOrDefault();
             int baseline = record.BaselineCreatures + record.BaselineChests;
             // The refill threshold is baseline × share, rounded up, at least 1. For example, a
             // baseline of 20 with share 0.5 gives 10. A zero baseline or a negative share gives 1.
             int threshold = Math.Max(1, (int)Math.Ceiling(baseline * Math.Max(0f, settings.SiteRepopulatedShare())));
-            if (now_ < threshold)
-                return string.Format("completed; not refilled yet ({0}/{1} creatures+chests)", now_, threshold);
+            if (current < threshold)
+                return string.Format("completed; not refilled yet ({0}/{1} creatures+chests)", current, threshold);
             return null;
         }
 
@@ -1010,7 +1010,7 @@ namespace WhisperOfTheWorld.Quests
                     // was running or not. The stamp counts as "watching" in TickSurvive, so no new
                     // watch can start until the next daytime tick removes it. A death at night
                     // therefore forfeits that whole night.
-                    q.Watch[o.Id] = -1.0;
+                    q.Watch[o.Id] = QuestInstance.SurviveWatchBroken;
                     if (watching)
                     {
                         any = true;
@@ -1052,8 +1052,8 @@ namespace WhisperOfTheWorld.Quests
             }
             foreach (var player in Save.Players.Values)
             {
-                bool measured = participants.Contains(player.PlayerId);
-                bool credit = !participationMode || measured;
+                bool participated = participants.Contains(player.PlayerId);
+                bool credit = !participationMode || participated;
 
                 bool anyMatchedActive = false;
                 foreach (var q in player.Quests.Where(q => q.Status == QuestStatus.Active).ToList())
@@ -1078,7 +1078,7 @@ namespace WhisperOfTheWorld.Quests
                 }
                 // Only online players outside the fight are told. They hear "elsewhere" when they
                 // held a matching quest under participation crediting, and "fallen" otherwise.
-                if (!measured && online.Contains(player.PlayerId))
+                if (!participated && online.Contains(player.PlayerId))
                     sink.Notice(player.PlayerId, bossToken + (anyMatchedActive && participationMode
                         ? " $wow_msg_boss_elsewhere" : " $wow_msg_boss_fallen"), anyMatchedActive && participationMode, false);
             }
@@ -1309,7 +1309,7 @@ namespace WhisperOfTheWorld.Quests
         private void RememberKill(PlayerMemory m, string token, int n, double now)
         {
             int before = m.Get(MemoryKeys.Of("kill", token));
-            int now_ = m.Add(MemoryKeys.Of("kill", token), n);
+            int after = m.Add(MemoryKeys.Of("kill", token), n);
             m.Add(MemoryKeys.Of("kill", "any"), n);
             bool boss = settings.IsBossToken(token);
             if (boss) m.Add(MemoryKeys.Of("boss", "any"), n);
@@ -1317,7 +1317,7 @@ namespace WhisperOfTheWorld.Quests
             // milestones.
             if (boss) { m.Remember(ChronicleKind.Boss, token, m.Add(MemoryKeys.Of("boss", token), n), now); return; }
             // A milestone is noted only when this tally crosses it.
-            int mile = MemoryKeys.MilestoneReached(MemoryKeys.KillMilestones, before, now_);
+            int mile = MemoryKeys.MilestoneReached(MemoryKeys.KillMilestones, before, after);
             if (mile > 0) m.Remember(ChronicleKind.KillMilestone, token, mile, now);
         }
 
@@ -1349,10 +1349,10 @@ namespace WhisperOfTheWorld.Quests
             }
             if (!m.Visited.Add(key)) return;   // count each place once, ever
             int before = m.Get(MemoryKeys.Of("visit", "any"));
-            int now_ = m.Add(MemoryKeys.Of("visit", "any"), 1);
+            int after = m.Add(MemoryKeys.Of("visit", "any"), 1);
             var opp = content.MatchOpportunity(kind, parts[1]);
             if (opp != null) m.Add(MemoryKeys.Of("visit", opp.Id), 1);
-            int mile = MemoryKeys.MilestoneReached(MemoryKeys.ExploreMilestones, before, now_);
+            int mile = MemoryKeys.MilestoneReached(MemoryKeys.ExploreMilestones, before, after);
             if (mile > 0) m.Remember(ChronicleKind.ExploreMilestone, "any", mile, now);
         }
 
@@ -2107,7 +2107,7 @@ namespace WhisperOfTheWorld.Quests
             }
             m.Falls.Add(fall);
             // Only the 10 newest falls are kept.
-            if (m.Falls.Count > 10) m.Falls.RemoveRange(0, m.Falls.Count - 10);
+            if (m.Falls.Count > PlayerMemory.MaxFalls) m.Falls.RemoveRange(0, m.Falls.Count - PlayerMemory.MaxFalls);
         }
 
         private string ApplyEcho(PlayerQuestData data, ClaimMessage claim, PlayerContext playerCtx, double now)
@@ -2254,7 +2254,7 @@ namespace WhisperOfTheWorld.Quests
                     X = found.X, Z = found.Z, At = now
                 });
                 // Only the 20 newest rumours are kept.
-                if (m.Rumors.Count > 20) m.Rumors.RemoveRange(0, m.Rumors.Count - 20);
+                if (m.Rumors.Count > PlayerMemory.MaxRumors) m.Rumors.RemoveRange(0, m.Rumors.Count - PlayerMemory.MaxRumors);
                 m.Remember(ChronicleKind.Rumor, opportunityId, (int)found.Distance, now);
                 content.TryGetOpportunity(opportunityId, out var definition);
                 // The angle is measured from +z toward +x, so 0° is "n" and 90° is "e". For
