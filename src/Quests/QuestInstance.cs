@@ -9,9 +9,9 @@ namespace WhisperOfTheWorld.Quests
     /// belong to the one quest that produced it.</summary>
     public sealed class QuestInstance
     {
-        /// <summary>Watch value for a survive-quest whose hold will never count again — its boss was lost.
-        /// Real holds stay strictly positive, so this cannot collide. The instance exists only so the player
-        /// still sees and can explicitly abandon a quest that could otherwise never resolve.</summary>
+        /// <summary>Watch value for a survive objective whose night a death broke; no new watch starts
+        /// until the next daytime tick removes it. Real watch starts are never negative, so this cannot
+        /// collide.</summary>
         public const double SurviveWatchBroken = -1.0;
 
         [JsonProperty("id")]
@@ -49,7 +49,7 @@ namespace WhisperOfTheWorld.Quests
         public double? ExpiresAt { get; set; }
 
         /// <summary>
-        /// Deferral state lives in RequiredOverride and TargetOverride below, keyed by step.
+        /// An offer the player put aside; it does not block a new offer.
         /// </summary>
         [JsonProperty("deferred")]
         public bool Deferred { get; set; }
@@ -92,7 +92,7 @@ namespace WhisperOfTheWorld.Quests
         /// </summary>
         public bool IsOpen => Status == QuestStatus.Offered || Status == QuestStatus.Active;
 
-        /// <summary>Per concrete target during Hunt/BuildAndHunt, or per step for KillBosses.</summary>
+        /// <summary>Per objective id; a ClearSite objective has one entry per creature token.</summary>
         [JsonProperty("progress")]
         public Dictionary<string, int> Progress { get; set; } = new Dictionary<string, int>();
 
@@ -100,26 +100,25 @@ namespace WhisperOfTheWorld.Quests
         [JsonProperty("rewards")]
         public List<FrozenReward> Rewards { get; set; } = new List<FrozenReward>();
 
-        /// <summary>HuntTimed/KillBosses: the Timer.frameTime each step's placement was seen. When it stops
-        /// advancing, that world is frozen.</summary>
+        /// <summary>Survive objectives: the game time each night's watch started, or
+        /// <see cref="SurviveWatchBroken"/>.</summary>
         [JsonProperty("watch")]
         public Dictionary<string, double> Watch { get; set; } = new Dictionary<string, double>();
 
-        /// <summary>Deferral state: step -> frozen required amount.</summary>
+        /// <summary>Objective id -> the requirement a site census or a "Killer" objective set.</summary>
         [JsonProperty("requiredOverride")]
         public Dictionary<string, int> RequiredOverride { get; set; } = new Dictionary<string, int>();
 
-        /// <summary>Ids of Detail entries already announced, so the same revelation is not announced twice.</summary>
+        /// <summary>Event keys of chest and site-death claims already counted, so none counts twice.</summary>
         [JsonProperty("seen")]
         public HashSet<string> Seen { get; set; } = new HashSet<string>();
 
-        /// <summary>Site-vow progress: siteKey -> (creature prefab -> kills). Per-site because one quest can
-        /// track two sites of the same kind.</summary>
+        /// <summary>ClearSite targets: objective id -> (creature token -> kills required).</summary>
         [JsonProperty("siteTargets")]
         public Dictionary<string, Dictionary<string, int>> SiteTargets { get; set; } =
             new Dictionary<string, Dictionary<string, int>>();
 
-        /// <summary>Deferral: step -> substitute target prefab. The whole step moves as one unit.</summary>
+        /// <summary>Objective id -> substitute target: a killer's token, or "zdo:" and a marked creature's id.</summary>
         [JsonProperty("targetOverride")]
         public Dictionary<string, string> TargetOverride { get; set; } = new Dictionary<string, string>();
 
@@ -172,7 +171,7 @@ namespace WhisperOfTheWorld.Quests
         [JsonProperty("timesOffered")]
         public int TimesOffered { get; set; }
 
-        /// <summary>The offered quest instance id, for NPC-stamped sites.</summary>
+        /// <summary>The instance id of the quest started at this place.</summary>
         [JsonProperty("questInstanceId")]
         public string QuestInstanceId { get; set; }
 
@@ -197,8 +196,7 @@ namespace WhisperOfTheWorld.Quests
     /// <summary>A reward, resolved once at the offer and never recomputed.</summary>
     public sealed class FrozenReward
     {
-        /// <summary>The guarantee's stable key, or "{template}:{questKind}:slot{n}" for a weighted/random
-        /// slot.</summary>
+        /// <summary>The reward's id in its template.</summary>
         [JsonProperty("id")]
         public string Id { get; set; }
 
