@@ -72,10 +72,10 @@ namespace WhisperOfTheWorld.Content
         /// <summary>Por qué no se ofrece, para mostrarlo en las vistas locales.</summary>
         public IEnumerable<string> GetUnavailableReasons(string id)
         {
-            List<string> a;
+            List<string> reasons;
             // Graph reasons are always listed before reference reasons.
-            if (graphProblems.TryGetValue(id, out a)) foreach (string s in a) yield return s;
-            if (referenceProblems.TryGetValue(id, out a)) foreach (string s in a) yield return s;
+            if (graphProblems.TryGetValue(id, out reasons)) foreach (string s in reasons) yield return s;
+            if (referenceProblems.TryGetValue(id, out reasons)) foreach (string s in reasons) yield return s;
         }
 
         /// <param name="catalog">
