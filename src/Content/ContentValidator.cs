@@ -143,7 +143,7 @@ namespace WhisperOfTheWorld.Content
                 // Kill "Killer" needs an echo quest that answers only creature deaths.
                 if (t.Stages != null && t.Stages.Any(s => s?.Objectives != null &&
                     s.Objectives.Any(o => o != null && o.Target == KillTheKiller)) &&
-                    !(t.EchoOnly && t.EchoCauses != null && t.EchoCauses.Count == 1 && t.EchoCauses[0] == "Creature"))
+                    !(t.EchoOnly && t.EchoCauses != null && t.EchoCauses.Count == 1 && t.EchoCauses[0] == QuestEngine.EchoCauseCreature))
                     err(qp, "Kill \"Killer\" needs an echo quest answering only \"Creature\" deaths (\"echoCauses\": [\"Creature\"]).");
                 if (t.EchoOnly)
                 {
@@ -259,7 +259,7 @@ namespace WhisperOfTheWorld.Content
         }
 
         /// <summary>
-        /// Pack-level unlock graph checks (requires Validate of all templates
+        /// Pack-level unlock graph checks (requires ValidateStructure of all templates
         /// first): missing references and cycles. Returns problems per quest.
         /// </summary>
         public static Dictionary<string, List<string>> ValidateUnlockGraph(IReadOnlyDictionary<string, QuestTemplate> templates)
