@@ -45,8 +45,8 @@ namespace WhisperOfTheWorld.Content
         /// </summary>
         public long MaxFileBytes { get; set; }
         public int MaxRewardAmount { get; set; }
-        public System.Collections.Generic.IReadOnlyCollection<string> KnownBiomes { get; set; }
-        public System.Collections.Generic.IReadOnlyCollection<string> KnownSkills { get; set; }
+        public IReadOnlyCollection<string> KnownBiomes { get; set; }
+        public IReadOnlyCollection<string> KnownSkills { get; set; }
         /// <summary>
         /// An empty set means "load every pack file", otherwise only
         /// pack ids in this set are loaded.
@@ -80,7 +80,7 @@ namespace WhisperOfTheWorld.Content
         public static List<LoadedPack> LoadAll(IEnumerable<PackSource> sources, ContentLoadSettings settings, List<ContentIssue> issues)
         {
             // Pack ids are case-insensitive, so "Foo" and "foo" are the same pack.
-            var byPackId = new Dictionary<string, LoadedPack>(System.StringComparer.OrdinalIgnoreCase);
+            var byPackId = new Dictionary<string, LoadedPack>(StringComparer.OrdinalIgnoreCase);
             var order = new List<string>();
             foreach (PackSource source in sources)
             {
@@ -93,7 +93,7 @@ namespace WhisperOfTheWorld.Content
                 // Only top-level files are scanned. They are sorted case-insensitively so the load
                 // order, and therefore which duplicate wins, is the same on every platform.
                 string[] files = Directory.GetFiles(source.Directory, "*.json", SearchOption.TopDirectoryOnly)
-                    .OrderBy(f => f, System.StringComparer.OrdinalIgnoreCase)
+                    .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
                     .ToArray();
                 foreach (string file in files)
                 {

@@ -103,7 +103,7 @@ namespace WhisperOfTheWorld.Generation
             // An empty biome list matches anywhere, and names compare case-insensitively. An
             // unknown player biome matches only an empty list.
             bool biomeMatches = e.Biomes.Count == 0
-                || (biome != null && e.Biomes.Any(b => string.Equals(b, biome, System.StringComparison.OrdinalIgnoreCase)));
+                || (biome != null && e.Biomes.Any(b => string.Equals(b, biome, StringComparison.OrdinalIgnoreCase)));
             // A null IsBiomeOpen counts every listed biome as open.
             bool mainElsewhere = !biomeMatches && t.Category == QuestCategory.Main
                 && ctx.MainAnywhere
