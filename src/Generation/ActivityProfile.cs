@@ -6,7 +6,6 @@ using WhisperOfTheWorld.Quests;
 
 namespace WhisperOfTheWorld.Generation
 {
-    // ActivityProfile.cs
     // What the player has been doing lately, as a decayed per objective-type histogram.
     public static class ActivityProfile
     {

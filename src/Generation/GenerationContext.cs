@@ -6,7 +6,6 @@ using WhisperOfTheWorld.WorldAwareness;
 
 namespace WhisperOfTheWorld.Generation
 {
-    // GenerationContext
     // Everything the generation stages need, snapshotted once per offer. Holds read-only views;
     // generation only reads.
     public sealed class GenerationContext
