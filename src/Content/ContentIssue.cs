@@ -3,11 +3,11 @@ namespace WhisperOfTheWorld.Content
     /// <summary>A single problem found while loading or validating a quest pack (per template, never all-or-nothing).</summary>
     public sealed class ContentIssue
     {
+        public IssueSeverity Severity { get; }
+        public string File { get; }
         /// <summary>
         /// Path locates the problem inside the file, and "$" marks the whole file.
         /// </summary>
-        public IssueSeverity Severity { get; }
-        public string File { get; }
         public string Path { get; }
         public string Message { get; }
 

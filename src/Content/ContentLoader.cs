@@ -8,7 +8,7 @@ using WhisperOfTheWorld.Content.Models;
 
 namespace WhisperOfTheWorld.Content
 {
-    /// <summary>A pack JSON file, the exact document it was loaded from, and the source label (global/instance).</summary>
+    /// <summary>A parsed pack JSON file, the path it was loaded from, and the source label (global/instance).</summary>
     public sealed class LoadedPack
     {
         public QuestPack Pack { get; }
