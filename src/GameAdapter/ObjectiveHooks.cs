@@ -7,7 +7,7 @@ using WhisperOfTheWorld.Network;
 namespace WhisperOfTheWorld.GameAdapter
 {
     /// <summary>
-    /// Game events -> claim events (section 2.6).
+    /// Game events -> claim events.
     ///
     /// The prefix captures what is about to be destroyed, where only an in-flight
     /// value names it; the postfix acts only when the result confirms the event.
@@ -43,8 +43,8 @@ namespace WhisperOfTheWorld.GameAdapter
             /// <see cref="BossDied"/>.</summary>
             public bool IsBoss;
 
-            /// <summary>The dying creature itself, for creature-report participation
-            /// (section 15.13). Captured in the prefix.</summary>
+            /// <summary>The dying creature itself, for creature-report participation.
+            /// Captured in the prefix.</summary>
             public string CreatureId;
         }
         /// <summary>
@@ -78,7 +78,7 @@ namespace WhisperOfTheWorld.GameAdapter
             catch (Exception ex)
             {
                 // Not fatal: every other objective still works, only boss participation
-                // zones do not (docs/design.md section 15.13).
+                // zones do not.
                 Log.Error("Failed to hook Character.OnDeath; boss participation zones will not work", ex);
             }
 
@@ -190,7 +190,7 @@ namespace WhisperOfTheWorld.GameAdapter
 
                 if (___m_nview == null || !___m_nview.IsValid() || !___m_nview.IsOwner())
                 {
-                    return; // only the owning instance resolves the death (section 2.6)
+                    return; // only the owning instance resolves the death
                 }
 
                 // CreatureId is null when the view has no ZDO.
@@ -294,7 +294,7 @@ namespace WhisperOfTheWorld.GameAdapter
             }
         }
 
-        // The killing blow (ADR 0019 class 1): what finished the character is
+        // The killing blow: what finished the character is
         // recovered from the last hit at the moment of death.
         static readonly AccessTools.FieldRef<Character, HitData> LastHit =
             AccessTools.FieldRefAccess<Character, HitData>("m_lastHit");
@@ -404,7 +404,7 @@ namespace WhisperOfTheWorld.GameAdapter
             }
         }
 
-        // ----- Craft / Build: stat increments carry the prefab name (ADR 0019 classes) -----
+        // ----- Craft / Build: stat increments carry the prefab name -----
 
         static void CraftPostfix(string name, float amount, bool cheated)
         {
