@@ -88,10 +88,10 @@ namespace WhisperOfTheWorld.GameAdapter
             Dictionary<string, int> counts = new Dictionary<string, int>(StringComparer.Ordinal);
             if (string.IsNullOrEmpty(siteId)) { return counts; }
 
-            void Add(string prefab, int amount)
+            void Add(string name, int amount)
             {
-                counts.TryGetValue(prefab, out int current);
-                counts[prefab] = current + amount;
+                counts.TryGetValue(name, out int current);
+                counts[name] = current + amount;
             }
 
             foreach (Character c in Character.GetAllCharacters())

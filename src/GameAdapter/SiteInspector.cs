@@ -44,10 +44,10 @@ namespace WhisperOfTheWorld.GameAdapter
                     string when = sp.m_spawnAtDay && sp.m_spawnAtNight ? "day+night" : sp.m_spawnAtDay ? "DAY only" : sp.m_spawnAtNight ? "NIGHT only" : "never by time";
                     // A respawn time of zero or less is shown as spawning once.
                     string respawn = sp.m_respawnTimeMinuts <= 0f ? "once ever" : $"respawn {sp.m_respawnTimeMinuts:0} min";
-                    string group2 = sp.m_spawnGroupID != 0 ? $", group {sp.m_spawnGroupID} (max {sp.m_maxGroupSpawned}, weight {sp.m_spawnerWeight:0.##})" : string.Empty;
+                    string spawnGroup = sp.m_spawnGroupID != 0 ? $", group {sp.m_spawnGroupID} (max {sp.m_maxGroupSpawned}, weight {sp.m_spawnerWeight:0.##})" : string.Empty;
                     string keys = (string.IsNullOrEmpty(sp.m_requiredGlobalKey) ? string.Empty : $", needs key {sp.m_requiredGlobalKey}") +
                                   (string.IsNullOrEmpty(sp.m_blockingGlobalKey) ? string.Empty : $", blocked by key {sp.m_blockingGlobalKey}");
-                    report.AppendLine($"     {d:0}m away: {when}, {respawn}, trigger {sp.m_triggerDistance:0}m, lv {sp.m_minLevel}-{sp.m_maxLevel}{group2}{keys}");
+                    report.AppendLine($"     {d:0}m away: {when}, {respawn}, trigger {sp.m_triggerDistance:0}m, lv {sp.m_minLevel}-{sp.m_maxLevel}{spawnGroup}{keys}");
                 }
             }
 
