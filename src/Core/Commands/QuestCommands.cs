@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using WhisperOfTheWorld.Content;
+using WhisperOfTheWorld.GameAdapter;
+using WhisperOfTheWorld.Network;
 using WhisperOfTheWorld.WorldAwareness;
 
 namespace WhisperOfTheWorld.Core.Commands
@@ -100,7 +102,7 @@ namespace WhisperOfTheWorld.Core.Commands
             string text = plugin.Authority.DescribeMemoryForLocal();
             // Multi-line output is also written to the log, where it is easier to copy than from
             // the console.
-            WhisperOfTheWorld.Core.Log.Info("wow_memory:\n" + text);
+            Log.Info("wow_memory:\n" + text);
             return text;
         }
     }
@@ -117,8 +119,8 @@ namespace WhisperOfTheWorld.Core.Commands
             // SiteInspector needs a position, so it is skipped when there is no local player.
             string text = player == null
                 ? "No local player."
-                : WhisperOfTheWorld.GameAdapter.SiteInspector.Describe(player.transform.position).TrimEnd();
-            WhisperOfTheWorld.Core.Log.Info("wow_site_info:\n" + text);
+                : SiteInspector.Describe(player.transform.position).TrimEnd();
+            Log.Info("wow_site_info:\n" + text);
             return text;
         }
     }
@@ -165,11 +167,11 @@ namespace WhisperOfTheWorld.Core.Commands
             string path = plugin.Catalog.ExportTo(System.IO.Path.Combine(plugin.DataDirectory, "catalog-export.json"));
             // Both files go into DataDirectory. The prefab sequences are copied to lists before
             // the export.
-            string worldDataPath = WhisperOfTheWorld.GameAdapter.WorldDataExporter.Export(
+            string worldDataPath = WorldDataExporter.Export(
                 System.IO.Path.Combine(plugin.DataDirectory, "world-data.json"),
                 plugin.Catalog.CreaturePrefabs.ToList(),
                 plugin.Catalog.PiecePrefabs.ToList());
-            WhisperOfTheWorld.Core.Log.Info("Catalog exported to " + path + "; world data (spawns, vegetation, drops, recipes, locations) to " + worldDataPath + ".");
+            Log.Info("Catalog exported to " + path + "; world data (spawns, vegetation, drops, recipes, locations) to " + worldDataPath + ".");
             return $"Exported {plugin.Catalog.ItemCount} items, {plugin.Catalog.CreatureCount} creatures, {plugin.Catalog.PieceCount} pieces to {path}\nWorld data (spawns, vegetation, drops, recipes, locations): {worldDataPath}";
         }
     }
@@ -189,7 +191,7 @@ namespace WhisperOfTheWorld.Core.Commands
                 sb.AppendLine("Authority save: " + plugin.Authority.SavePath);
             }
 
-            WhisperOfTheWorld.Network.PlayerQuestView view = plugin.Client.View;
+            PlayerQuestView view = plugin.Client.View;
             // The view stays null until the client is registered with the authority. The save path
             // line appended above is still returned.
             if (view == null)
@@ -198,7 +200,7 @@ namespace WhisperOfTheWorld.Core.Commands
             }
 
             sb.AppendLine($"Revision {view.Revision}, {view.Quests.Count} quest(s):");
-            foreach (WhisperOfTheWorld.Network.QuestView quest in view.Quests)
+            foreach (QuestView quest in view.Quests)
             {
                 sb.Append($"  {quest.InstanceId} [{quest.Category}] {quest.TemplateId} — {quest.Status}{(quest.Deferred ? " (later)" : string.Empty)}");
                 // A null SecondsLeft means the quest has no timer.
@@ -208,7 +210,7 @@ namespace WhisperOfTheWorld.Core.Commands
                 }
 
                 sb.AppendLine();
-                foreach (WhisperOfTheWorld.Network.ObjectiveView objective in quest.Objectives)
+                foreach (ObjectiveView objective in quest.Objectives)
                 {
                     // TargetToken is shown only when set.
                     sb.AppendLine($"      {objective.Type} {objective.Target}{(objective.TargetToken != null ? " (" + objective.TargetToken + ")" : string.Empty)}: {objective.Current}/{objective.Required}");
@@ -240,7 +242,7 @@ namespace WhisperOfTheWorld.Core.Commands
             plugin.ReloadContent("console");
             // Only Error issues are counted. Warnings such as skipped or overridden packs are not
             // included.
-            int errors = System.Linq.Enumerable.Count(plugin.Content.Issues, i => i.Severity == IssueSeverity.Error);
+            int errors = plugin.Content.Issues.Count(i => i.Severity == IssueSeverity.Error);
             return $"Reloaded: {plugin.Content.Packs.Count} pack(s), {plugin.Content.Templates.Count} template(s), {errors} error(s). See wow_packs.";
         }
     }

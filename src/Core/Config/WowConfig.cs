@@ -344,7 +344,7 @@ namespace WhisperOfTheWorld.Core.Config
                 return BossOtherFirstKillLevels.Value;
             }
 
-            var tokens = new System.Collections.Generic.List<float>();
+            var tokens = new List<float>();
             // The list is split only on ';', because ',' is read as a decimal point below. "1,5"
             // parses as 1.5, not as two values.
             string[] parts = (BossFirstKillLevels.Value ?? string.Empty).Split(';');
@@ -379,11 +379,9 @@ namespace WhisperOfTheWorld.Core.Config
         public HashSet<string> GetPackAllowlist()
         {
             return new HashSet<string>(
-                System.Linq.Enumerable.Where(
-                    System.Linq.Enumerable.Select(
-                        (PackAllowlist.Value ?? string.Empty).Split(new[] { ',', ';' },
-                            StringSplitOptions.RemoveEmptyEntries), s => s.Trim()),
-                    s => s.Length > 0), StringComparer.OrdinalIgnoreCase);
+                (PackAllowlist.Value ?? string.Empty).Split(new[] { ',', ';' },
+                    StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0),
+                StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>
