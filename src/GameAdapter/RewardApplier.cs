@@ -95,7 +95,7 @@ namespace WhisperOfTheWorld.GameAdapter
             }
 
             // The config's minutes, in seconds. A kill long enough ago is no longer "the weapon".
-            double memory = (WhisperOfTheWorld.Core.WhisperPlugin.Instance?.Settings.KillingWeaponMemoryMinutes.Value ?? 10) * 60.0;
+            double memory = (WhisperPlugin.Instance?.Settings.KillingWeaponMemoryMinutes.Value ?? 10) * 60.0;
             double age = WorldReader.WorldTimeSeconds() - killedAt;
             // Example: killed at 1000 s with 600 s of memory gives the weapon at 1500 s and None
             // at 1700 s. A negative age, where world time is earlier than the record, also gives
@@ -192,7 +192,7 @@ namespace WhisperOfTheWorld.GameAdapter
             if (skills.GetSkillLevel(type) >= MaxSkillLevel)
             {
                 // A maxed skill cannot take the reward; it goes to the best combat skill that still can.
-                Skills.SkillType redirect = WhisperOfTheWorld.Core.WhisperPlugin.Instance == null || WhisperOfTheWorld.Core.WhisperPlugin.Instance.Settings.RedirectMaxedSkillRewards.Value
+                Skills.SkillType redirect = WhisperPlugin.Instance == null || WhisperPlugin.Instance.Settings.RedirectMaxedSkillRewards.Value
                     ? BestCombatBelowMax(player, Skills.SkillType.None)
                     : Skills.SkillType.None;
                 if (redirect == Skills.SkillType.None)

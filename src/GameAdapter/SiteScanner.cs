@@ -90,7 +90,7 @@ namespace WhisperOfTheWorld.GameAdapter
                 idByInstance.Clear();
             }
             // Only x and z feed the id, so height does not affect it.
-            id = Quests.QuestEngine.SiteId(Utils.GetPrefabName(location.gameObject), location.transform.position.x, location.transform.position.z);
+            id = QuestEngine.SiteId(Utils.GetPrefabName(location.gameObject), location.transform.position.x, location.transform.position.z);
             idByInstance[instance] = id;
             return id;
         }
