@@ -14,7 +14,7 @@ namespace WhisperOfTheWorld.Core.Commands
         {
             var sb = new StringBuilder();
             // The GameState flags are shown first because the host-only commands depend on them.
-            sb.AppendLine($"<color=yellow>{"Whisper of the World"} {"0.9.0"}</color> — authority: {GameState.IsAuthority}, dedicated: {GameState.IsDedicated}");
+            sb.AppendLine($"<color=yellow>Whisper of the World 0.9.0</color> — authority: {GameState.IsAuthority}, dedicated: {GameState.IsDedicated}");
             ValheimGameCatalog catalog = plugin.Catalog;
             sb.AppendLine(catalog.IsReady
                 ? $"Catalog: {catalog.ItemCount} items, {catalog.CreatureCount} creatures, {catalog.PieceCount} pieces"
