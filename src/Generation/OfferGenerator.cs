@@ -8,7 +8,7 @@ namespace WhisperOfTheWorld.Generation
 {
     /// <summary>
     /// The offer pipeline: filter the legal templates, score them, pick one with a
-    /// seeded draw, and say why (docs/design.md section 2.3).
+    /// seeded draw, and say why.
     ///
     /// No game assemblies and no randomness device, so it runs and is tested in a
     /// plain .NET process. Callers supply the seed and the clock.
