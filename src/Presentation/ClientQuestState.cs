@@ -229,13 +229,13 @@ internal sealed class ClientQuestState
 
     private void ReportSiteCensus(Player player, float now)
     {
-        var activeCareQuests = View!.Quests
+        var activeSiteQuests = View!.Quests
             .Where(q => q.Status == Quests.QuestStatus.Active && q.SiteId is not null)
             .ToList();
         // Objectives aimed at "AnyAtSite" or with a '|' in their id go to the whole-site census;
         // the filter at the probe list below is the exact complement, so no objective is counted
         // by both paths.
-        var sites = activeCareQuests
+        var sites = activeSiteQuests
             .Where(q => q.Objectives.Any(o => o.ScaleToSite && (o.Target == "AnyAtSite" || o.Id.Contains('|'))))
             .Select(q => q.SiteId!).Distinct().ToList();
 
@@ -243,13 +243,13 @@ internal sealed class ClientQuestState
         // must still get their clear census reported, or their quests stall.
         ReportClearSiteCensus(sites, player, now);
 
-        var probes = activeCareQuests
+        var probes = activeSiteQuests
             .SelectMany(q => q.Objectives
                 .Where(o => o.ScaleToSite && o.Current < o.Required && o.Target != "AnyAtSite" && !o.Id.Contains('|'))
                 .Select(o => (SiteId: q.SiteId!, o.Target, o.TargetToken)))
             .ToList();
 
-        var live = new HashSet<string>(probes.Select(w => w.SiteId + "|" + w.Target));
+        var live = new HashSet<string>(probes.Select(probe => probe.SiteId + "|" + probe.Target));
         // Whole-site entries are keyed "site|*creature" and are cleaned up by
         // ReportClearSiteCensus, so this per-objective cleanup skips every key containing "|*";
         // without that filter each pass would wipe the whole-site high-water marks and resend
@@ -268,38 +268,38 @@ internal sealed class ClientQuestState
             return;
         }
 
-        foreach (var w in probes)
+        foreach (var probe in probes)
         {
-            lastPresence.TryGetValue(w.SiteId, out var presence);
+            lastPresence.TryGetValue(probe.SiteId, out var presence);
             if (presence is null || presence == "Outside")
             {
-                atSiteSince.Remove(w.SiteId);
+                atSiteSince.Remove(probe.SiteId);
                 continue;
             }
 
             // The arrival time is per site and shared by every probe at that site, while the
             // repeat timer and the last count are per site|target.
-            if (!atSiteSince.TryGetValue(w.SiteId, out var arrived)) atSiteSince[w.SiteId] = arrived = now;
+            if (!atSiteSince.TryGetValue(probe.SiteId, out var arrived)) atSiteSince[probe.SiteId] = arrived = now;
             if (now - arrived < CensusSettleSeconds) continue;
 
-            var key = w.SiteId + "|" + w.Target;
+            var key = probe.SiteId + "|" + probe.Target;
             if (nextCensus.TryGetValue(key, out var due) && now < due) continue;
             nextCensus[key] = now + CensusRepeatSeconds;
 
-            var census = SiteCensus.Count(w.SiteId, w.Target);
+            var census = SiteCensus.Count(probe.SiteId, probe.Target);
             lastCensus.TryGetValue(key, out var last);
             if (census.Count <= last) continue;
             lastCensus[key] = census.Count;
 
-            Log.Debug(() => $"Census {w.Target} at {w.SiteId}: {census.Alive} alive + {census.PendingSpawners} pending spawners ({census.TotalSpawners} total).");
+            Log.Debug(() => $"Census {probe.Target} at {probe.SiteId}: {census.Alive} alive + {census.PendingSpawners} pending spawners ({census.TotalSpawners} total).");
             // lastCensus stays keyed by the target name even when the claim carries the token.
             Send(new ClaimMessage
             {
                 Kind = ClaimKind.SiteCensus,
                 // The count reports under the objective's token when it has one.
-                Target = w.TargetToken ?? w.Target,
+                Target = probe.TargetToken ?? probe.Target,
                 Amount = census.Count,
-                Site = w.SiteId,
+                Site = probe.SiteId,
             }, player);
         }
     }
@@ -617,14 +617,14 @@ internal sealed class ClientQuestState
 
         // The current location's page id rides along on gather, craft and kill
         // claims while a quest with a site is active.
-        var inSite = View.Quests.Any(q => q.Status == Quests.QuestStatus.Active && q.SiteId is not null);
+        var siteQuestActive = View.Quests.Any(q => q.Status == Quests.QuestStatus.Active && q.SiteId is not null);
         // The location id is attached only to gather, craft and kill claims, and only while some active
         // quest has a site; otherwise Site is null.
-        var atSiteHere = (kind is ClaimKind.Gather or ClaimKind.Craft or ClaimKind.Kill) && inSite
+        var locationId = (kind is ClaimKind.Gather or ClaimKind.Craft or ClaimKind.Kill) && siteQuestActive
             ? SitePresence.LocationIdAt(player.transform.position)
             : null;
 
-        Send(new ClaimMessage { Kind = kind, Target = target, Amount = amount, Cheated = cheated, Site = atSiteHere }, player);
+        Send(new ClaimMessage { Kind = kind, Target = target, Amount = amount, Cheated = cheated, Site = locationId }, player);
     }
 
     /// <summary>Lossy local memory is separate from claims and server progress.</summary>
