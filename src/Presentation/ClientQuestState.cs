@@ -23,7 +23,7 @@ internal sealed class ClientQuestState
     /// do not collide.
     /// </summary>
     private readonly string sessionTag = Guid.NewGuid().ToString("N")[..8];
-    private readonly System.IDisposable biomeSubscription;
+    private readonly IDisposable biomeSubscription;
     private long boundPlayerId;
     private float nextHelloAt;
     private long eventCounter;
@@ -483,7 +483,7 @@ internal sealed class ClientQuestState
     /// A site counts while any OpenChests objective is either unmeasured or still short of its
     /// required amount.
     /// </summary>
-    private System.Collections.Generic.List<string> SitesWithChestObjective() => View!.Quests
+    private List<string> SitesWithChestObjective() => View!.Quests
         .Where(q => q.Status == Quests.QuestStatus.Active && q.SiteId is not null
             && q.Objectives.Any(o => o.Type == ObjectiveType.OpenChests && (!o.Measured || o.Current < o.Required)))
         .Select(q => q.SiteId!).Distinct().ToList();
