@@ -16,11 +16,11 @@ namespace WhisperOfTheWorld.Presentation
         /// Text colours chosen to read on the parchment. The hex strings give the same kind of
         /// colours for rich-text markup.
         /// </summary>
-        public static readonly Color Title = new Color32((byte)110, (byte)36, (byte)14, (byte)255);
-        public static readonly Color Heading = new Color32((byte)92, (byte)52, (byte)20, (byte)255);
-        public static readonly Color Ink = new Color32((byte)48, (byte)33, (byte)20, (byte)255);
-        public static readonly Color Faded = new Color32((byte)86, (byte)66, (byte)46, (byte)255);
-        public static readonly Color Done = new Color32((byte)46, (byte)92, (byte)38, (byte)255);
+        public static readonly Color Title = new Color32(110, 36, 14, 255);
+        public static readonly Color Heading = new Color32(92, 52, 20, 255);
+        public static readonly Color Ink = new Color32(48, 33, 20, 255);
+        public static readonly Color Faded = new Color32(86, 66, 46, 255);
+        public static readonly Color Done = new Color32(46, 92, 38, 255);
         public const string FadedHex = "#56422e";
         public const string WatchHex = "#2a5580";
         public const string MarkerHex = "#8a2f10";
