@@ -486,9 +486,8 @@ namespace WhisperOfTheWorld.Presentation
             // selectedRow indexes into it.
             DestroyPanel(ref journalPanel);
             rows.Clear();
-            const float panelHeight = PanelHeight;
             journalPanel = GUIManager.Instance.CreateWoodpanel(GUIManager.CustomGUIFront.transform,
-                new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, PanelWidth, panelHeight, false);
+                new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, PanelWidth, PanelHeight, false);
             JournalStyle.Apply(journalPanel);
             Transform root = journalPanel.transform;
 
@@ -517,7 +516,7 @@ namespace WhisperOfTheWorld.Presentation
                     && (view.Sites == null || view.Sites.Count == 0)
                     ? "$wow_journal_empty" : "$wow_journal_tab_empty";
                 y = ContentTop + 20f;
-                AddText(Ui.Localize(token), root, 0f, ref y, panelHeight, 18, Muted, TextAnchor.MiddleCenter, lines: 3);
+                AddText(Ui.Localize(token), root, 0f, ref y, PanelHeight, 18, Muted, TextAnchor.MiddleCenter, lines: 3);
                 pageCount = 1;
                 AddFooter(root);
                 return;
