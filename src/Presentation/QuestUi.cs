@@ -963,10 +963,10 @@ namespace WhisperOfTheWorld.Presentation
             Font font = bold ? GUIManager.Instance.NorseBold : GUIManager.Instance.AveriaSerifBold;
             // y is the distance from the panel top and grows downward. The text is centred at -(y
             // + height / 2) from the top anchor, and y then moves past it.
-            GameObject obj = GUIManager.Instance.CreateText(text ?? string.Empty, parent,
+            GameObject textObject = GUIManager.Instance.CreateText(text ?? string.Empty, parent,
                 new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(x, -(y + height / 2f)),
                 font, size, color, false, Color.black, width, height, false);
-            Text t = obj.GetComponent<Text>();
+            Text t = textObject.GetComponent<Text>();
             if (t != null)
             {
                 t.alignment = align;
@@ -981,9 +981,9 @@ namespace WhisperOfTheWorld.Presentation
 
         private static Button AddButton(string text, Transform parent, Vector2 position, float width, Action onClick)
         {
-            GameObject obj = GUIManager.Instance.CreateButton(text, parent,
+            GameObject buttonObject = GUIManager.Instance.CreateButton(text, parent,
                 new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), position, width, 40f);
-            Button b = obj.GetComponent<Button>();
+            Button b = buttonObject.GetComponent<Button>();
             // Exceptions from a click are logged here instead of propagating into Unity's event
             // dispatch.
             if (b != null) b.onClick.AddListener(() => { try { onClick(); } catch (Exception e) { Log.Error("UI action failed", e); } });
