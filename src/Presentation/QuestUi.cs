@@ -174,17 +174,17 @@ namespace WhisperOfTheWorld.Presentation
             // Escape, B and X postpone the offer; only Y ignores it.
             string instanceId = offerInstanceId;
             if (instanceId == null) return;
-            if (GamepadInput.Pressed("JoyButtonA") || UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter))
+            if (GamepadInput.Pressed(GamepadInput.A) || UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter))
                 Answer(instanceId, IntentAction.Accept);
-            else if (GamepadInput.Pressed("JoyButtonX") || GamepadInput.Pressed("JoyButtonB") || UnityEngine.Input.GetKeyDown(KeyCode.Escape))
+            else if (GamepadInput.Pressed(GamepadInput.X) || GamepadInput.Pressed(GamepadInput.B) || UnityEngine.Input.GetKeyDown(KeyCode.Escape))
                 Answer(instanceId, IntentAction.Defer);
-            else if (GamepadInput.Pressed("JoyButtonY"))
+            else if (GamepadInput.Pressed(GamepadInput.Y))
                 Answer(instanceId, IntentAction.Ignore);
         }
 
         private void HandleJournalInput()
         {
-            if (UnityEngine.Input.GetKeyDown(KeyCode.Escape) || GamepadInput.Pressed("JoyButtonB"))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.Escape) || GamepadInput.Pressed(GamepadInput.B))
             {
                 CloseJournal();
                 return;
@@ -192,10 +192,10 @@ namespace WhisperOfTheWorld.Presentation
             bool shift = UnityEngine.Input.GetKey(KeyCode.LeftShift) || UnityEngine.Input.GetKey(KeyCode.RightShift);
             // PC keyboard: Left/Right and Page Up/Down turn pages; Up/Down move the selection;
             // E/Q and Tab/Shift+Tab switch tabs like the console bumpers.
-            if (UnityEngine.Input.GetKeyDown(KeyCode.E) || (UnityEngine.Input.GetKeyDown(KeyCode.Tab) && !shift) || GamepadInput.Pressed("JoyRBumper")) { ChangeTab(1); return; }
-            if (UnityEngine.Input.GetKeyDown(KeyCode.Q) || (UnityEngine.Input.GetKeyDown(KeyCode.Tab) && shift) || GamepadInput.Pressed("JoyLBumper")) { ChangeTab(-1); return; }
-            if (GamepadInput.Pressed("JoyDPadLeft") || UnityEngine.Input.GetKeyDown(KeyCode.LeftArrow) || UnityEngine.Input.GetKeyDown(KeyCode.PageUp)) { ChangePage(-1); return; }
-            if (GamepadInput.Pressed("JoyDPadRight") || UnityEngine.Input.GetKeyDown(KeyCode.RightArrow) || UnityEngine.Input.GetKeyDown(KeyCode.PageDown)) { ChangePage(1); return; }
+            if (UnityEngine.Input.GetKeyDown(KeyCode.E) || (UnityEngine.Input.GetKeyDown(KeyCode.Tab) && !shift) || GamepadInput.Pressed(GamepadInput.RightBumper)) { ChangeTab(1); return; }
+            if (UnityEngine.Input.GetKeyDown(KeyCode.Q) || (UnityEngine.Input.GetKeyDown(KeyCode.Tab) && shift) || GamepadInput.Pressed(GamepadInput.LeftBumper)) { ChangeTab(-1); return; }
+            if (GamepadInput.Pressed(GamepadInput.Left) || UnityEngine.Input.GetKeyDown(KeyCode.LeftArrow) || UnityEngine.Input.GetKeyDown(KeyCode.PageUp)) { ChangePage(-1); return; }
+            if (GamepadInput.Pressed(GamepadInput.Right) || UnityEngine.Input.GetKeyDown(KeyCode.RightArrow) || UnityEngine.Input.GetKeyDown(KeyCode.PageDown)) { ChangePage(1); return; }
             if (UnityEngine.Input.GetKeyDown(KeyCode.UpArrow) || UnityEngine.Input.GetKeyDown(KeyCode.DownArrow))
             {
                 // The first Up/Down press only reveals the selection marker by rebuilding; later
@@ -206,12 +206,12 @@ namespace WhisperOfTheWorld.Presentation
                 if (wasHidden) BuildJournal(); else MoveSelection(UnityEngine.Input.GetKeyDown(KeyCode.UpArrow) ? -1 : 1);
                 return;
             }
-            if (GamepadInput.Pressed("JoyDPadUp")) { MoveSelection(-1); return; }
-            if (GamepadInput.Pressed("JoyDPadDown")) { MoveSelection(1); return; }
+            if (GamepadInput.Pressed(GamepadInput.Up)) { MoveSelection(-1); return; }
+            if (GamepadInput.Pressed(GamepadInput.Down)) { MoveSelection(1); return; }
             // Enter acts only after arrow-key navigation has begun, so an Enter press with no
             // marker visible runs nothing.
-            if (GamepadInput.Pressed("JoyButtonA") || (keyboardNavigating && (UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter)))) RunSelected(primary: true);
-            else if (GamepadInput.Pressed("JoyButtonY")) RunSelected(primary: false);
+            if (GamepadInput.Pressed(GamepadInput.A) || (keyboardNavigating && (UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter)))) RunSelected(primary: true);
+            else if (GamepadInput.Pressed(GamepadInput.Y)) RunSelected(primary: false);
         }
 
         private enum JournalTab { Main, Side, Done, Chronicle }
@@ -289,9 +289,9 @@ namespace WhisperOfTheWorld.Presentation
 
         private void HandleSiteInput()
         {
-            if (GamepadInput.Pressed("JoyButtonA") || UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter))
+            if (GamepadInput.Pressed(GamepadInput.A) || UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter))
                 AnswerSite(true);
-            else if (GamepadInput.Pressed("JoyButtonB") || GamepadInput.Pressed("JoyButtonX") || UnityEngine.Input.GetKeyDown(KeyCode.Escape))
+            else if (GamepadInput.Pressed(GamepadInput.B) || GamepadInput.Pressed(GamepadInput.X) || UnityEngine.Input.GetKeyDown(KeyCode.Escape))
                 AnswerSite(false);
         }
 
