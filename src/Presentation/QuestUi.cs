@@ -545,7 +545,7 @@ namespace WhisperOfTheWorld.Presentation
                 }
                 // One selectable row at a time; other rows gap-align to its left edge.
                 bool isSelected = IsSelectable(e) && showSelection && rows.Count == selectedRow;
-                string prefix = isSelected ? "<color=#8a2f10>></color> " : string.Empty;
+                string prefix = isSelected ? "<color=" + JournalStyle.MarkerHex + ">></color> " : string.Empty;
                 float top = y; // the first objective line sits next to the action button
                 // Places entries that carry a quest are laid out as Secondary quest rows, while
                 // the section header above them still reads Places.
@@ -553,8 +553,8 @@ namespace WhisperOfTheWorld.Presentation
                 {
                     case Section.Offers:
                         QuestView offer = e.Quest;
-                        string offerTitle = prefix + Ui.Localize(offer.TitleKey) + "  <color=#56422e>[" + Ui.Localize(KindToken(offer)) + "]</color>";
-                        if (offer.SecondsLeft.HasValue) offerTitle += "  <color=#56422e>" + Ui.Localize("$wow_offer_expires " + HoursLeft(offer.SecondsLeft.Value)) + "</color>";
+                        string offerTitle = prefix + Ui.Localize(offer.TitleKey) + "  <color=" + JournalStyle.FadedHex + ">[" + Ui.Localize(KindToken(offer)) + "]</color>";
+                        if (offer.SecondsLeft.HasValue) offerTitle += "  <color=" + JournalStyle.FadedHex + ">" + Ui.Localize("$wow_offer_expires " + HoursLeft(offer.SecondsLeft.Value)) + "</color>";
                         AddText(offerTitle, root, x, ref y, RowWidth, 18, Soft, TextAnchor.MiddleLeft);
                         // The journal closes first, so the offer window is the only panel open.
                         // The offer is shown again even if it was already presented.
@@ -568,13 +568,13 @@ namespace WhisperOfTheWorld.Presentation
                     case Section.Main:
                     case Section.Secondary:
                         QuestView q = e.Quest;
-                        string stage = q.StageCount > 1 ? $"  <color=#56422e>({q.Stage + 1}/{q.StageCount})</color>" : string.Empty;
-                        string kind = e.Section == Section.Secondary ? "  <color=#56422e>[" + Ui.Localize(KindToken(q)) + "]</color>" : string.Empty;
+                        string stage = q.StageCount > 1 ? $"  <color={JournalStyle.FadedHex}>({q.Stage + 1}/{q.StageCount})</color>" : string.Empty;
+                        string kind = e.Section == Section.Secondary ? "  <color=" + JournalStyle.FadedHex + ">[" + Ui.Localize(KindToken(q)) + "]</color>" : string.Empty;
                         AddText(prefix + Ui.Localize(q.TitleKey) + kind + stage, root, x, ref y, RowWidth, 19, Gold, TextAnchor.MiddleLeft);
                         foreach (ObjectiveView o in q.Objectives)
                         {
                             bool done = o.Current >= o.Required;
-                            string watch = o.Watching && !done ? "  <color=#2a5580>" + Ui.Localize("$wow_obj_watching") + "</color>" : string.Empty;
+                            string watch = o.Watching && !done ? "  <color=" + JournalStyle.WatchHex + ">" + Ui.Localize("$wow_obj_watching") + "</color>" : string.Empty;
                             string count = o.Target == "AnyAtSite" ? string.Empty
                                 : !o.Measured ? "  " + Ui.Localize("$wow_obj_counting")
                                 : $"  {o.Current}/{o.Required}";
@@ -583,7 +583,7 @@ namespace WhisperOfTheWorld.Presentation
                         }
                         string reward = Ui.Localize(RewardsLine(q));
                         if (q.SecondsLeft.HasValue) reward += "   " + Ui.Localize("$wow_offer_expires " + HoursLeft(q.SecondsLeft.Value));
-                        AddText("   <color=#56422e>" + reward + "</color>", root, x, ref y, RowWidth, 14, Muted, TextAnchor.MiddleLeft);
+                        AddText("   <color=" + JournalStyle.FadedHex + ">" + reward + "</color>", root, x, ref y, RowWidth, 14, Muted, TextAnchor.MiddleLeft);
                         if (q.Abandonable)
                         {
                             string captured = q.InstanceId;
@@ -604,8 +604,8 @@ namespace WhisperOfTheWorld.Presentation
                         break;
                     case Section.Places:
                         SiteView place = e.Site;
-                        AddText(Ui.Localize(place.TitleKey) + "  <color=#56422e>[" + Ui.Localize(SiteKindToken(place.Kind)) + "]</color>", root, x, ref y, RowWidth, 18, Soft, TextAnchor.MiddleLeft);
-                        AddText("   <color=#56422e>" + Ui.Localize(place.QuestAvailable ? "$wow_site_upgrade" : "$wow_site_pending") + "</color>", root, x, ref y, RowWidth, 14, Muted, TextAnchor.MiddleLeft);
+                        AddText(Ui.Localize(place.TitleKey) + "  <color=" + JournalStyle.FadedHex + ">[" + Ui.Localize(SiteKindToken(place.Kind)) + "]</color>", root, x, ref y, RowWidth, 18, Soft, TextAnchor.MiddleLeft);
+                        AddText("   <color=" + JournalStyle.FadedHex + ">" + Ui.Localize(place.QuestAvailable ? "$wow_site_upgrade" : "$wow_site_pending") + "</color>", root, x, ref y, RowWidth, 14, Muted, TextAnchor.MiddleLeft);
                         y += 10f;
                         break;
                     case Section.Memory:
@@ -614,7 +614,7 @@ namespace WhisperOfTheWorld.Presentation
                         y += 3f;
                         break;
                     case Section.History:
-                        AddText(Ui.Localize(e.Quest.TitleKey) + "  <color=#56422e>[" + Ui.Localize(KindToken(e.Quest)) + "]</color> — " + Ui.Localize(StatusToken(e.Quest.Status)),
+                        AddText(Ui.Localize(e.Quest.TitleKey) + "  <color=" + JournalStyle.FadedHex + ">[" + Ui.Localize(KindToken(e.Quest)) + "]</color> — " + Ui.Localize(StatusToken(e.Quest.Status)),
                             root, x, ref y, RowWidth, 16, e.Quest.Status == QuestStatus.Completed ? Done : Muted, TextAnchor.MiddleLeft);
                         y += 4f;
                         break;
@@ -704,7 +704,7 @@ namespace WhisperOfTheWorld.Presentation
             // Day numbers start at 1: with 1800 seconds per day, At = 3000 gives day 2. A
             // non-positive day length leaves the day blank instead of dividing by it.
             string day = perDay > 0 ? $"{Ui.Localize("$wow_chr_day")} {(int)(c.At / perDay) + 1}" : string.Empty;
-            return $"<color=#56422e>{day}</color>  {described}";
+            return $"<color={JournalStyle.FadedHex}>{day}</color>  {described}";
         }
 
         /// <summary>
