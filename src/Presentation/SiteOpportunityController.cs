@@ -189,9 +189,9 @@ namespace WhisperOfTheWorld.Presentation
                 // again only once its retry time has come.
                 if (refillRetryAt.TryGetValue(s.Key, out var retryAt) && now < retryAt)
                     continue;
-                    // The census is measured just before the offer, so the authority judges
-                    // current counts.
-                    Measure(s);
+                // The census is measured just before the offer, so the authority judges
+                // current counts.
+                Measure(s);
 
                 var site = authority.OfferSiteForLocal(s, out var reason);
                 if (site == null)
@@ -222,13 +222,13 @@ namespace WhisperOfTheWorld.Presentation
                 // another value when the answer arrives.
                 var key = site.Key;
                 pendingKey = key;
-                    ui.ShowSitePrompt(s, opportunity, site.TimesCompleted > 0, accept =>
-                    {
-                        // The key is cleared before answering, so the next scan does not treat the
-                        // answered prompt as still pending.
-                        pendingKey = null;
-                        authority.AnswerSiteForLocal(key, accept);
-                    });
+                ui.ShowSitePrompt(s, opportunity, site.TimesCompleted > 0, accept =>
+                {
+                    // The key is cleared before answering, so the next scan does not treat the
+                    // answered prompt as still pending.
+                    pendingKey = null;
+                    authority.AnswerSiteForLocal(key, accept);
+                });
                 // One question per scan: the loop stops at the first offer.
                 return;
             }
