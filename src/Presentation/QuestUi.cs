@@ -32,7 +32,7 @@ namespace WhisperOfTheWorld.Presentation
         private static readonly Color Soft = JournalStyle.Ink;
         private static readonly Color Muted = JournalStyle.Faded;
         private static readonly Color Done = JournalStyle.Done;
-        internal static string kc(string token) => Ui.Localize(token);
+        internal static string Localize(string token) => Ui.Localize(token);
 
         private readonly WowConfig config;
         private readonly ClientQuestState state;
@@ -174,17 +174,17 @@ namespace WhisperOfTheWorld.Presentation
             // Escape, B and X postpone the offer; only Y ignores it.
             string instanceId = offerInstanceId;
             if (instanceId == null) return;
-            if (GamepadInput.Pressed("JoyButtonA") || UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter))
+            if (GamepadInput.Pressed(GamepadInput.A) || UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter))
                 Answer(instanceId, IntentAction.Accept);
-            else if (GamepadInput.Pressed("JoyButtonX") || GamepadInput.Pressed("JoyButtonB") || UnityEngine.Input.GetKeyDown(KeyCode.Escape))
+            else if (GamepadInput.Pressed(GamepadInput.X) || GamepadInput.Pressed(GamepadInput.B) || UnityEngine.Input.GetKeyDown(KeyCode.Escape))
                 Answer(instanceId, IntentAction.Defer);
-            else if (GamepadInput.Pressed("JoyButtonY"))
+            else if (GamepadInput.Pressed(GamepadInput.Y))
                 Answer(instanceId, IntentAction.Ignore);
         }
 
         private void HandleJournalInput()
         {
-            if (UnityEngine.Input.GetKeyDown(KeyCode.Escape) || GamepadInput.Pressed("JoyButtonB"))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.Escape) || GamepadInput.Pressed(GamepadInput.B))
             {
                 CloseJournal();
                 return;
@@ -192,10 +192,10 @@ namespace WhisperOfTheWorld.Presentation
             bool shift = UnityEngine.Input.GetKey(KeyCode.LeftShift) || UnityEngine.Input.GetKey(KeyCode.RightShift);
             // PC keyboard: Left/Right and Page Up/Down turn pages; Up/Down move the selection;
             // E/Q and Tab/Shift+Tab switch tabs like the console bumpers.
-            if (UnityEngine.Input.GetKeyDown(KeyCode.E) || (UnityEngine.Input.GetKeyDown(KeyCode.Tab) && !shift) || GamepadInput.Pressed("JoyRBumper")) { ChangeTab(1); return; }
-            if (UnityEngine.Input.GetKeyDown(KeyCode.Q) || (UnityEngine.Input.GetKeyDown(KeyCode.Tab) && shift) || GamepadInput.Pressed("JoyLBumper")) { ChangeTab(-1); return; }
-            if (GamepadInput.Pressed("JoyDPadLeft") || UnityEngine.Input.GetKeyDown(KeyCode.LeftArrow) || UnityEngine.Input.GetKeyDown(KeyCode.PageUp)) { ChangePage(-1); return; }
-            if (GamepadInput.Pressed("JoyDPadRight") || UnityEngine.Input.GetKeyDown(KeyCode.RightArrow) || UnityEngine.Input.GetKeyDown(KeyCode.PageDown)) { ChangePage(1); return; }
+            if (UnityEngine.Input.GetKeyDown(KeyCode.E) || (UnityEngine.Input.GetKeyDown(KeyCode.Tab) && !shift) || GamepadInput.Pressed(GamepadInput.RightBumper)) { ChangeTab(1); return; }
+            if (UnityEngine.Input.GetKeyDown(KeyCode.Q) || (UnityEngine.Input.GetKeyDown(KeyCode.Tab) && shift) || GamepadInput.Pressed(GamepadInput.LeftBumper)) { ChangeTab(-1); return; }
+            if (GamepadInput.Pressed(GamepadInput.Left) || UnityEngine.Input.GetKeyDown(KeyCode.LeftArrow) || UnityEngine.Input.GetKeyDown(KeyCode.PageUp)) { ChangePage(-1); return; }
+            if (GamepadInput.Pressed(GamepadInput.Right) || UnityEngine.Input.GetKeyDown(KeyCode.RightArrow) || UnityEngine.Input.GetKeyDown(KeyCode.PageDown)) { ChangePage(1); return; }
             if (UnityEngine.Input.GetKeyDown(KeyCode.UpArrow) || UnityEngine.Input.GetKeyDown(KeyCode.DownArrow))
             {
                 // The first Up/Down press only reveals the selection marker by rebuilding; later
@@ -206,12 +206,12 @@ namespace WhisperOfTheWorld.Presentation
                 if (wasHidden) BuildJournal(); else MoveSelection(UnityEngine.Input.GetKeyDown(KeyCode.UpArrow) ? -1 : 1);
                 return;
             }
-            if (GamepadInput.Pressed("JoyDPadUp")) { MoveSelection(-1); return; }
-            if (GamepadInput.Pressed("JoyDPadDown")) { MoveSelection(1); return; }
+            if (GamepadInput.Pressed(GamepadInput.Up)) { MoveSelection(-1); return; }
+            if (GamepadInput.Pressed(GamepadInput.Down)) { MoveSelection(1); return; }
             // Enter acts only after arrow-key navigation has begun, so an Enter press with no
             // marker visible runs nothing.
-            if (GamepadInput.Pressed("JoyButtonA") || (keyboardNavigating && (UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter)))) RunSelected(primary: true);
-            else if (GamepadInput.Pressed("JoyButtonY")) RunSelected(primary: false);
+            if (GamepadInput.Pressed(GamepadInput.A) || (keyboardNavigating && (UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter)))) RunSelected(primary: true);
+            else if (GamepadInput.Pressed(GamepadInput.Y)) RunSelected(primary: false);
         }
 
         private enum JournalTab { Main, Side, Done, Chronicle }
@@ -289,9 +289,9 @@ namespace WhisperOfTheWorld.Presentation
 
         private void HandleSiteInput()
         {
-            if (GamepadInput.Pressed("JoyButtonA") || UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter))
+            if (GamepadInput.Pressed(GamepadInput.A) || UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter))
                 AnswerSite(true);
-            else if (GamepadInput.Pressed("JoyButtonB") || GamepadInput.Pressed("JoyButtonX") || UnityEngine.Input.GetKeyDown(KeyCode.Escape))
+            else if (GamepadInput.Pressed(GamepadInput.B) || GamepadInput.Pressed(GamepadInput.X) || UnityEngine.Input.GetKeyDown(KeyCode.Escape))
                 AnswerSite(false);
         }
 
@@ -486,9 +486,8 @@ namespace WhisperOfTheWorld.Presentation
             // selectedRow indexes into it.
             DestroyPanel(ref journalPanel);
             rows.Clear();
-            const float panelHeight = PanelHeight;
             journalPanel = GUIManager.Instance.CreateWoodpanel(GUIManager.CustomGUIFront.transform,
-                new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, PanelWidth, panelHeight, false);
+                new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, PanelWidth, PanelHeight, false);
             JournalStyle.Apply(journalPanel);
             Transform root = journalPanel.transform;
 
@@ -517,7 +516,7 @@ namespace WhisperOfTheWorld.Presentation
                     && (view.Sites == null || view.Sites.Count == 0)
                     ? "$wow_journal_empty" : "$wow_journal_tab_empty";
                 y = ContentTop + 20f;
-                AddText(Ui.Localize(token), root, 0f, ref y, panelHeight, 18, Muted, TextAnchor.MiddleCenter, lines: 3);
+                AddText(Ui.Localize(token), root, 0f, ref y, PanelHeight, 18, Muted, TextAnchor.MiddleCenter, lines: 3);
                 pageCount = 1;
                 AddFooter(root);
                 return;
@@ -546,7 +545,7 @@ namespace WhisperOfTheWorld.Presentation
                 }
                 // One selectable row at a time; other rows gap-align to its left edge.
                 bool isSelected = IsSelectable(e) && showSelection && rows.Count == selectedRow;
-                string prefix = isSelected ? "<color=#8a2f10>></color> " : string.Empty;
+                string prefix = isSelected ? "<color=" + JournalStyle.MarkerHex + ">></color> " : string.Empty;
                 float top = y; // the first objective line sits next to the action button
                 // Places entries that carry a quest are laid out as Secondary quest rows, while
                 // the section header above them still reads Places.
@@ -554,8 +553,8 @@ namespace WhisperOfTheWorld.Presentation
                 {
                     case Section.Offers:
                         QuestView offer = e.Quest;
-                        string offerTitle = prefix + Ui.Localize(offer.TitleKey) + "  <color=#56422e>[" + Ui.Localize(KindToken(offer)) + "]</color>";
-                        if (offer.SecondsLeft.HasValue) offerTitle += "  <color=#56422e>" + Ui.Localize("$wow_offer_expires " + HoursLeft(offer.SecondsLeft.Value)) + "</color>";
+                        string offerTitle = prefix + Ui.Localize(offer.TitleKey) + "  <color=" + JournalStyle.FadedHex + ">[" + Ui.Localize(KindToken(offer)) + "]</color>";
+                        if (offer.SecondsLeft.HasValue) offerTitle += "  <color=" + JournalStyle.FadedHex + ">" + Ui.Localize("$wow_offer_expires " + HoursLeft(offer.SecondsLeft.Value)) + "</color>";
                         AddText(offerTitle, root, x, ref y, RowWidth, 18, Soft, TextAnchor.MiddleLeft);
                         // The journal closes first, so the offer window is the only panel open.
                         // The offer is shown again even if it was already presented.
@@ -569,13 +568,13 @@ namespace WhisperOfTheWorld.Presentation
                     case Section.Main:
                     case Section.Secondary:
                         QuestView q = e.Quest;
-                        string stage = q.StageCount > 1 ? $"  <color=#56422e>({q.Stage + 1}/{q.StageCount})</color>" : string.Empty;
-                        string kind = e.Section == Section.Secondary ? "  <color=#56422e>[" + Ui.Localize(KindToken(q)) + "]</color>" : string.Empty;
+                        string stage = q.StageCount > 1 ? $"  <color={JournalStyle.FadedHex}>({q.Stage + 1}/{q.StageCount})</color>" : string.Empty;
+                        string kind = e.Section == Section.Secondary ? "  <color=" + JournalStyle.FadedHex + ">[" + Ui.Localize(KindToken(q)) + "]</color>" : string.Empty;
                         AddText(prefix + Ui.Localize(q.TitleKey) + kind + stage, root, x, ref y, RowWidth, 19, Gold, TextAnchor.MiddleLeft);
                         foreach (ObjectiveView o in q.Objectives)
                         {
                             bool done = o.Current >= o.Required;
-                            string watch = o.Watching && !done ? "  <color=#2a5580>" + Ui.Localize("$wow_obj_watching") + "</color>" : string.Empty;
+                            string watch = o.Watching && !done ? "  <color=" + JournalStyle.WatchHex + ">" + Ui.Localize("$wow_obj_watching") + "</color>" : string.Empty;
                             string count = o.Target == "AnyAtSite" ? string.Empty
                                 : !o.Measured ? "  " + Ui.Localize("$wow_obj_counting")
                                 : $"  {o.Current}/{o.Required}";
@@ -584,7 +583,7 @@ namespace WhisperOfTheWorld.Presentation
                         }
                         string reward = Ui.Localize(RewardsLine(q));
                         if (q.SecondsLeft.HasValue) reward += "   " + Ui.Localize("$wow_offer_expires " + HoursLeft(q.SecondsLeft.Value));
-                        AddText("   <color=#56422e>" + reward + "</color>", root, x, ref y, RowWidth, 14, Muted, TextAnchor.MiddleLeft);
+                        AddText("   <color=" + JournalStyle.FadedHex + ">" + reward + "</color>", root, x, ref y, RowWidth, 14, Muted, TextAnchor.MiddleLeft);
                         if (q.Abandonable)
                         {
                             string captured = q.InstanceId;
@@ -605,8 +604,8 @@ namespace WhisperOfTheWorld.Presentation
                         break;
                     case Section.Places:
                         SiteView place = e.Site;
-                        AddText(Ui.Localize(place.TitleKey) + "  <color=#56422e>[" + Ui.Localize(SiteKindToken(place.Kind)) + "]</color>", root, x, ref y, RowWidth, 18, Soft, TextAnchor.MiddleLeft);
-                        AddText("   <color=#56422e>" + Ui.Localize(place.QuestAvailable ? "$wow_site_upgrade" : "$wow_site_pending") + "</color>", root, x, ref y, RowWidth, 14, Muted, TextAnchor.MiddleLeft);
+                        AddText(Ui.Localize(place.TitleKey) + "  <color=" + JournalStyle.FadedHex + ">[" + Ui.Localize(SiteKindToken(place.Kind)) + "]</color>", root, x, ref y, RowWidth, 18, Soft, TextAnchor.MiddleLeft);
+                        AddText("   <color=" + JournalStyle.FadedHex + ">" + Ui.Localize(place.QuestAvailable ? "$wow_site_upgrade" : "$wow_site_pending") + "</color>", root, x, ref y, RowWidth, 14, Muted, TextAnchor.MiddleLeft);
                         y += 10f;
                         break;
                     case Section.Memory:
@@ -615,7 +614,7 @@ namespace WhisperOfTheWorld.Presentation
                         y += 3f;
                         break;
                     case Section.History:
-                        AddText(Ui.Localize(e.Quest.TitleKey) + "  <color=#56422e>[" + Ui.Localize(KindToken(e.Quest)) + "]</color> — " + Ui.Localize(StatusToken(e.Quest.Status)),
+                        AddText(Ui.Localize(e.Quest.TitleKey) + "  <color=" + JournalStyle.FadedHex + ">[" + Ui.Localize(KindToken(e.Quest)) + "]</color> — " + Ui.Localize(StatusToken(e.Quest.Status)),
                             root, x, ref y, RowWidth, 16, e.Quest.Status == QuestStatus.Completed ? Done : Muted, TextAnchor.MiddleLeft);
                         y += 4f;
                         break;
@@ -670,13 +669,13 @@ namespace WhisperOfTheWorld.Presentation
 
         private static IEnumerable<string> MemoryLines(MemoryView m)
         {
-            yield return $"{kc("$wow_mem_kills")}: {m.Kills}    {kc("$wow_mem_bosses")}: {m.Bosses}    {kc("$wow_mem_quests")}: {m.Quests}";
-            yield return $"{kc("$wow_mem_explored")}: {m.Explored}    {kc("$wow_mem_cleared")}: {m.Cleared}    {kc("$wow_mem_deaths")}: {m.Deaths}";
-            yield return $"{kc("$wow_mem_built")}: {m.Built}    {kc("$wow_mem_crafted")}: {m.Crafted}";
-            if (m.Biomes.Count > 0) yield return kc("$wow_mem_biomes") + ": " + string.Join(", ", m.Biomes.Select(b => kc(Ui.BiomeToken(b))));
+            yield return $"{Localize("$wow_mem_kills")}: {m.Kills}    {Localize("$wow_mem_bosses")}: {m.Bosses}    {Localize("$wow_mem_quests")}: {m.Quests}";
+            yield return $"{Localize("$wow_mem_explored")}: {m.Explored}    {Localize("$wow_mem_cleared")}: {m.Cleared}    {Localize("$wow_mem_deaths")}: {m.Deaths}";
+            yield return $"{Localize("$wow_mem_built")}: {m.Built}    {Localize("$wow_mem_crafted")}: {m.Crafted}";
+            if (m.Biomes.Count > 0) yield return Localize("$wow_mem_biomes") + ": " + string.Join(", ", m.Biomes.Select(b => Localize(Ui.BiomeToken(b))));
             // Only the first three TopKills entries are listed, in the order given. Empty biome or
             // kill lists produce no line.
-            if (m.TopKills.Count > 0) yield return kc("$wow_mem_hunted") + ": " + string.Join(", ", m.TopKills.Take(3).Select(k => $"{kc(k.Key)} ({k.Value})"));
+            if (m.TopKills.Count > 0) yield return Localize("$wow_mem_hunted") + ": " + string.Join(", ", m.TopKills.Take(3).Select(k => $"{Localize(k.Key)} ({k.Value})"));
         }
 
         private string ChronicleLine(ChronicleEntry c)
@@ -705,7 +704,7 @@ namespace WhisperOfTheWorld.Presentation
             // Day numbers start at 1: with 1800 seconds per day, At = 3000 gives day 2. A
             // non-positive day length leaves the day blank instead of dividing by it.
             string day = perDay > 0 ? $"{Ui.Localize("$wow_chr_day")} {(int)(c.At / perDay) + 1}" : string.Empty;
-            return $"<color=#56422e>{day}</color>  {described}";
+            return $"<color={JournalStyle.FadedHex}>{day}</color>  {described}";
         }
 
         /// <summary>
@@ -964,10 +963,10 @@ namespace WhisperOfTheWorld.Presentation
             Font font = bold ? GUIManager.Instance.NorseBold : GUIManager.Instance.AveriaSerifBold;
             // y is the distance from the panel top and grows downward. The text is centred at -(y
             // + height / 2) from the top anchor, and y then moves past it.
-            GameObject obj = GUIManager.Instance.CreateText(text ?? string.Empty, parent,
+            GameObject textObject = GUIManager.Instance.CreateText(text ?? string.Empty, parent,
                 new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(x, -(y + height / 2f)),
                 font, size, color, false, Color.black, width, height, false);
-            Text t = obj.GetComponent<Text>();
+            Text t = textObject.GetComponent<Text>();
             if (t != null)
             {
                 t.alignment = align;
@@ -982,9 +981,9 @@ namespace WhisperOfTheWorld.Presentation
 
         private static Button AddButton(string text, Transform parent, Vector2 position, float width, Action onClick)
         {
-            GameObject obj = GUIManager.Instance.CreateButton(text, parent,
+            GameObject buttonObject = GUIManager.Instance.CreateButton(text, parent,
                 new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), position, width, 40f);
-            Button b = obj.GetComponent<Button>();
+            Button b = buttonObject.GetComponent<Button>();
             // Exceptions from a click are logged here instead of propagating into Unity's event
             // dispatch.
             if (b != null) b.onClick.AddListener(() => { try { onClick(); } catch (Exception e) { Log.Error("UI action failed", e); } });
