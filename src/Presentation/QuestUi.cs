@@ -32,7 +32,6 @@ namespace WhisperOfTheWorld.Presentation
         private static readonly Color Soft = JournalStyle.Ink;
         private static readonly Color Muted = JournalStyle.Faded;
         private static readonly Color Done = JournalStyle.Done;
-        internal static string Localize(string token) => Ui.Localize(token);
 
         private readonly WowConfig config;
         private readonly ClientQuestState state;
@@ -669,13 +668,13 @@ namespace WhisperOfTheWorld.Presentation
 
         private static IEnumerable<string> MemoryLines(MemoryView m)
         {
-            yield return $"{Localize("$wow_mem_kills")}: {m.Kills}    {Localize("$wow_mem_bosses")}: {m.Bosses}    {Localize("$wow_mem_quests")}: {m.Quests}";
-            yield return $"{Localize("$wow_mem_explored")}: {m.Explored}    {Localize("$wow_mem_cleared")}: {m.Cleared}    {Localize("$wow_mem_deaths")}: {m.Deaths}";
-            yield return $"{Localize("$wow_mem_built")}: {m.Built}    {Localize("$wow_mem_crafted")}: {m.Crafted}";
-            if (m.Biomes.Count > 0) yield return Localize("$wow_mem_biomes") + ": " + string.Join(", ", m.Biomes.Select(b => Localize(Ui.BiomeToken(b))));
+            yield return $"{Ui.Localize("$wow_mem_kills")}: {m.Kills}    {Ui.Localize("$wow_mem_bosses")}: {m.Bosses}    {Ui.Localize("$wow_mem_quests")}: {m.Quests}";
+            yield return $"{Ui.Localize("$wow_mem_explored")}: {m.Explored}    {Ui.Localize("$wow_mem_cleared")}: {m.Cleared}    {Ui.Localize("$wow_mem_deaths")}: {m.Deaths}";
+            yield return $"{Ui.Localize("$wow_mem_built")}: {m.Built}    {Ui.Localize("$wow_mem_crafted")}: {m.Crafted}";
+            if (m.Biomes.Count > 0) yield return Ui.Localize("$wow_mem_biomes") + ": " + string.Join(", ", m.Biomes.Select(b => Ui.Localize(Ui.BiomeToken(b))));
             // Only the first three TopKills entries are listed, in the order given. Empty biome or
             // kill lists produce no line.
-            if (m.TopKills.Count > 0) yield return Localize("$wow_mem_hunted") + ": " + string.Join(", ", m.TopKills.Take(3).Select(k => $"{Localize(k.Key)} ({k.Value})"));
+            if (m.TopKills.Count > 0) yield return Ui.Localize("$wow_mem_hunted") + ": " + string.Join(", ", m.TopKills.Take(3).Select(k => $"{Ui.Localize(k.Key)} ({k.Value})"));
         }
 
         private string ChronicleLine(ChronicleEntry c)
